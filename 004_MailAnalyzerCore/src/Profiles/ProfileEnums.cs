@@ -1,0 +1,21 @@
+namespace MailAnalyzer.Core.Profiles;
+
+/// <summary>設定の読み込み元。</summary>
+public enum ConfigSource
+{
+    User,
+    Migrated,
+    LegacyFallback,
+    NotFound,
+}
+
+/// <summary>プロファイルの読み込み結果。</summary>
+public enum ProfileLoadStatus
+{
+    Loaded,
+    FileNotFound,
+    /// <summary>
+    /// ParseError means the file was found but its content could not be interpreted.
+    /// </summary>
+    ParseError,
+}

@@ -1,0 +1,1 @@
+namespace MailAnalyzer.Core.Storage;
