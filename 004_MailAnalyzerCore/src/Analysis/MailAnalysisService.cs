@@ -98,10 +98,11 @@ public sealed class MailAnalysisService
                 findings.Add(new AnalysisFinding(
                     RuleId: ruleTypeName,
                     Severity: FindingSeverity.Info,
-                    TitleJa: "一部の確認処理を実行できませんでした",
-                    DescriptionJa: "内部的な問題により、この観点の確認処理を完了できませんでした。他の確認結果には影響しません。",
-                    RecommendedActionJa: "詳細は開発者向けログを確認してください。",
-                    Evidence: "System"));
+                    Title: "一部の確認処理を実行できませんでした",
+                    Description: "内部的な問題により、この観点の確認処理を完了できませんでした。他の確認結果には影響しません。"
+                        + "詳細は開発者向けログを確認してください。",
+                    Evidence: "System",
+                    Category: "System"));
             }
         }
 
@@ -186,8 +187,8 @@ public sealed class MailAnalysisService
             return new BatchAnalysisResult(
                 Status: BatchAnalysisStatus.RejectedTooManyFiles,
                 Items: Array.Empty<BatchAnalysisItem>(),
-                SelectedCount: filePaths.Count,
-                MaxBatchSize: 100,
+                RequestedCount: filePaths.Count,
+                MaxAllowed: 100,
                 Message: $"選択されたファイル数({filePaths.Count}件)が上限(100件)を超えています。ファイル数を減らして再度お試しください。");
         }
 
@@ -214,8 +215,8 @@ public sealed class MailAnalysisService
         return new BatchAnalysisResult(
             Status: BatchAnalysisStatus.Completed,
             Items: items,
-            SelectedCount: filePaths.Count,
-            MaxBatchSize: 100,
+            RequestedCount: filePaths.Count,
+            MaxAllowed: 100,
             Message: null);
     }
 

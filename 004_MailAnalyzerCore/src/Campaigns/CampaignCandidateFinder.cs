@@ -399,8 +399,8 @@ public sealed class CampaignCandidateFinder
 
     private static bool IsComparableFinding(StoredFinding f)
     {
-        // Informational、System カテゴリ、SERVER_SPAM_VERDICT は共通根拠として比較しない。
-        return f.Severity != Severity.Informational
+        // Info、System カテゴリ、SERVER_SPAM_VERDICT は共通根拠として比較しない。
+        return f.Severity != FindingSeverity.Info
                && !string.Equals(f.RuleCategory, "System", StringComparison.Ordinal)
                && !string.Equals(f.RuleId, "SERVER_SPAM_VERDICT", StringComparison.Ordinal);
     }

@@ -58,7 +58,7 @@ public sealed record CampaignCandidatePolicy
     };
 
     /// <summary>参考情報として扱う特徴型。</summary>
-    public static IReadOnlySet<CampaignEvidenceType> ContextualTypes { get; } = new HashSet<CampaignEvidenceType>
+    public static ISet<CampaignEvidenceType> ContextualTypes { get; } = new HashSet<CampaignEvidenceType>
     {
         CampaignEvidenceType.Target,
         CampaignEvidenceType.PrimaryClassification,

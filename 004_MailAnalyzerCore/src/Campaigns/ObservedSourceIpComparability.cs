@@ -81,7 +81,7 @@ public static class ObservedSourceIpComparability
         return !parsed.Equals(IPAddress.IPv6None) &&
                !parsed.IsIPv6LinkLocal &&
                !parsed.IsIPv6SiteLocal &&
-               !parsed.IsIPv6UniqueLocal &&
+               (parsed.GetAddressBytes()[0] & 0xFE) != 0xFC &&
                !parsed.IsIPv6Multicast;
     }
 

@@ -146,8 +146,8 @@ public static class ReceivedHeaderParser
         var offsetText = match.Groups["offset"].Value;
         // "+0930" gives 9*60+30 = 570 minutes, and "-0500" gives -300.
         var offsetMinutes =
-            int.Parse(offsetText.AsSpan(1, 2), NumberStyles.Integer, null) * 60 +
-            int.Parse(offsetText.AsSpan(3, 2), NumberStyles.Integer, null);
+            int.Parse(offsetText.Substring(1, 2), NumberStyles.Integer, null) * 60 +
+            int.Parse(offsetText.Substring(3, 2), NumberStyles.Integer, null);
         var expectedOffset = TimeSpan.FromMinutes(offsetText[0] == '-' ? -offsetMinutes : offsetMinutes);
 
         // A result whose offset differs from the written one, such as one shifted to another zone,

@@ -1,14 +1,5 @@
 namespace MailAnalyzer.Core.Profiles;
 
-/// <summary>設定の読み込み元。</summary>
-public enum ConfigSource
-{
-    User,
-    Migrated,
-    LegacyFallback,
-    NotFound,
-}
-
 /// <summary>プロファイルの読み込み結果。</summary>
 public enum ProfileLoadStatus
 {

@@ -45,7 +45,7 @@ public sealed class AuthDmarcBrandCompositeRule : ICompositeRule
 
         yield return new AnalysisFinding(
             Id,
-            FindingSeverity.Critical,
+            FindingSeverity.HighWarning,
             "ブランド偽装の疑いに加え、DMARC認証も失敗しています",
             $"表示名は「{brandFinding.TargetName}」を名乗っていますが送信元ドメインが公式ドメインと一致しないうえ、DMARC認証も失敗しており、本文に外部URLが含まれています。表示上の送信者と実際に認証された送信元が一致していない疑いがあり、ブランド偽装(フィッシング等)の可能性があります。",
             $"名乗り: {brandFinding.TargetName} / DMARC = {mailData.DmarcResult}",

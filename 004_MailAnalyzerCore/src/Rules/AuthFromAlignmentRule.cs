@@ -41,10 +41,10 @@ public sealed class AuthFromAlignmentRule : IAnalysisRule
                 "表示上の送信者とSPFが認証した送信元が一致しません",
                 "Header-From(表示上の送信者ドメイン)と、SPFが実際に認証したsmtp.mailfromのドメインが異なります。SPF自体がpassであっても、それは表示されている送信者としての認証ではありません。DMARCもpassしていないため、あわせて確認してください。",
                 $"Header-From domain = {fromDomain} / SPF smtp.mailfrom domain = {mailData.SpfMailFromDomain} / DMARC = {mailData.DmarcResult ?? "不明"}",
-                ruleSource: "Auth",
-                impactGroup: AuthenticationResultSeverityRule.AuthImpactGroup,
-                category: RiskCategory.Authentication,
-                impactWeight: 10);
+                Category: "Auth",
+                ImpactGroup: AuthenticationResultSeverityRule.AuthImpactGroup,
+                ScoreCategory: RiskCategory.Authentication,
+                ScorePoints: 10);
         }
 
         if (mailData.DkimSignatureDomain is not null
@@ -56,10 +56,10 @@ public sealed class AuthFromAlignmentRule : IAnalysisRule
                 "表示上の送信者とDKIM署名のドメインが一致しません",
                 "Header-From(表示上の送信者ドメイン)と、DKIM署名(header.d)のドメインが異なります。DKIM自体がpassであっても、それは表示されている送信者としての署名ではありません。DMARCもpassしていないため、あわせて確認してください。",
                 $"Header-From domain = {fromDomain} / DKIM header.d domain = {mailData.DkimSignatureDomain} / DMARC = {mailData.DmarcResult ?? "不明"}",
-                ruleSource: "Auth",
-                impactGroup: AuthenticationResultSeverityRule.AuthImpactGroup,
-                category: RiskCategory.Authentication,
-                impactWeight: 10);
+                Category: "Auth",
+                ImpactGroup: AuthenticationResultSeverityRule.AuthImpactGroup,
+                ScoreCategory: RiskCategory.Authentication,
+                ScorePoints: 10);
         }
     }
 

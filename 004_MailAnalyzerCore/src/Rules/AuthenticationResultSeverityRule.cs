@@ -62,10 +62,10 @@ public sealed class AuthenticationResultSeverityRule : IAnalysisRule
                     "SPF認証が失敗しています",
                     "送信元(Envelope From)がこのドメインの正規の送信元として認証されませんでした(SPF fail)。ただし、これ単独でなりすましと断定するものではありません(正規の送信元でも設定不備でfailになることがあります)。",
                     "SPF = " + spfResult,
-                    ruleSource: "Auth",
-                    impactGroup: AuthImpactGroup,
-                    category: RiskCategory.Authentication,
-                    impactWeight: 8);
+                    Category: "Auth",
+                    ImpactGroup: AuthImpactGroup,
+                    ScoreCategory: RiskCategory.Authentication,
+                    ScorePoints: 8);
                 break;
             case "softfail":
                 yield return new AnalysisFinding(
@@ -74,7 +74,7 @@ public sealed class AuthenticationResultSeverityRule : IAnalysisRule
                     "SPFがsoftfail(弱い失敗)です",
                     "SPFレコード上「おそらく許可されていない送信元」と判定されていますが、明確なfailではなく、送信側がSPFを移行中である場合等にも見られる値です。参考情報として提示します。",
                     "SPF = " + spfResult,
-                    ruleSource: "Auth");
+                    Category: "Auth");
                 break;
             case "none":
                 yield return new AnalysisFinding(
@@ -83,7 +83,7 @@ public sealed class AuthenticationResultSeverityRule : IAnalysisRule
                     "SPFレコードによる認証が行われていません",
                     "送信元ドメインにSPFレコードが無い、または評価できなかったことを示します。SPF未設定のドメインは珍しくないため、これ単独では危険度を上げません。",
                     "SPF = " + spfResult,
-                    ruleSource: "Auth");
+                    Category: "Auth");
                 break;
         }
     }
@@ -100,10 +100,10 @@ public sealed class AuthenticationResultSeverityRule : IAnalysisRule
                     "DKIM認証が失敗しています",
                     "DKIM署名の検証に失敗しました(DKIM fail)。ただし、これ単独でなりすましと断定するものではありません(転送等により署名が壊れることがあります)。",
                     "DKIM = " + dkimResult,
-                    ruleSource: "Auth",
-                    impactGroup: AuthImpactGroup,
-                    category: RiskCategory.Authentication,
-                    impactWeight: 8);
+                    Category: "Auth",
+                    ImpactGroup: AuthImpactGroup,
+                    ScoreCategory: RiskCategory.Authentication,
+                    ScorePoints: 8);
                 break;
             case "none":
                 yield return new AnalysisFinding(
@@ -112,7 +112,7 @@ public sealed class AuthenticationResultSeverityRule : IAnalysisRule
                     "DKIM署名が付与されていません",
                     "メールにDKIM署名が無い、または評価できなかったことを示します。DKIM未設定のドメインは珍しくないため、これ単独では危険度を上げません。",
                     "DKIM = " + dkimResult,
-                    ruleSource: "Auth");
+                    Category: "Auth");
                 break;
         }
     }
@@ -129,10 +129,10 @@ public sealed class AuthenticationResultSeverityRule : IAnalysisRule
                     "DMARC認証が失敗しています",
                     "Header-From(表示上の送信元ドメイン)とSPF/DKIMの整合性(Alignment)が確認できませんでした(DMARC fail)。表示されている送信者と実際に認証された送信元が一致していない可能性があります。ただし、これ単独でなりすましと断定するものではなく、本文の内容等とあわせて確認してください。",
                     "DMARC = " + dmarcResult,
-                    ruleSource: "Auth",
-                    impactGroup: AuthImpactGroup,
-                    category: RiskCategory.Authentication,
-                    impactWeight: 10);
+                    Category: "Auth",
+                    ImpactGroup: AuthImpactGroup,
+                    ScoreCategory: RiskCategory.Authentication,
+                    ScorePoints: 10);
                 break;
             case "none":
                 yield return new AnalysisFinding(
@@ -141,7 +141,7 @@ public sealed class AuthenticationResultSeverityRule : IAnalysisRule
                     "DMARCポリシーが設定されていません",
                     "送信元ドメインにDMARCポリシーが無い、または評価できなかったことを示します。DMARC未設定のドメインは珍しくないため、これ単独では危険度を上げません。",
                     "DMARC = " + dmarcResult,
-                    ruleSource: "Auth");
+                    Category: "Auth");
                 break;
         }
     }

@@ -5,7 +5,7 @@ using MailAnalyzer.Core.Text;
 namespace MailAnalyzer.Core.Rules;
 
 /// <summary>
-/// Raises a Risk finding only when both brand base rules fired and no extracted domain lies under
+/// Raises a Warning finding only when both brand base rules fired and no extracted domain lies under
 /// the claimed brand's trusted domains.
 /// </summary>
 public sealed class BrandImpersonationCompositeRule : ICompositeRule
@@ -51,11 +51,11 @@ public sealed class BrandImpersonationCompositeRule : ICompositeRule
 
         yield return new AnalysisFinding(
             Id,
-            FindingSeverity.Risk,
+            FindingSeverity.Warning,
             "ブランド偽装の疑いがある複数の不整合を検出しました",
             $"表示名は「{brand.Name}」を名乗っていますが、送信元アドレスが公式ドメインと一致しないうえ、本文中の誘導先にも公式ドメインが1件も含まれていません。表示名・送信元・誘導先という独立した複数の証拠が同時に不整合であるため、ブランド偽装(フィッシング等)の疑いが高まります。",
             $"名乗り: {brand.Name} / 誘導先ドメイン: {string.Join(", ", mailData.ExtractedDomains)}",
-            ruleSource: "Interaction",
-            targetName: brand.Name);
+            Category: "Interaction",
+            TargetName: brand.Name);
     }
 }

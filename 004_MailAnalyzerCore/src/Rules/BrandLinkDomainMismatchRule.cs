@@ -67,11 +67,11 @@ public sealed class BrandLinkDomainMismatchRule : IAnalysisRule
                 "表示名と本文中の誘導先ドメインを確認してください",
                 $"表示名は「{brand.Name}」ですが、本文中に登録された信頼ドメインと一致しない誘導先ドメインが含まれています。なりすましの可能性がありますが、これだけで断定するものではありません。",
                 $"表示名: {mailData.DisplayName} / 信頼ドメインと一致しない誘導先: {string.Join(", ", mismatchedDomains)} / 登録済み信頼ドメイン({brand.Name}): {string.Join(", ", brand.TrustedDomains)}",
-                ruleSource: "Brand",
-                impactGroup: BrandImpactGroup,
-                category: RiskCategory.Identity,
-                impactWeight: 15,
-                targetName: brand.Name);
+                Category: "Brand",
+                ImpactGroup: BrandImpactGroup,
+                ScoreCategory: RiskCategory.Identity,
+                ScorePoints: 15,
+                TargetName: brand.Name);
             // The loop stops at the first brand that yields a finding, so the order of Brands
             // decides TargetName. A display name claiming two brands is reported only under the
             // one listed first.

@@ -59,11 +59,11 @@ public sealed class BrandSenderDomainMismatchRule : IAnalysisRule
                 "表示名と送信元ドメインを確認してください",
                 $"表示名は「{brand.Name}」ですが、送信元のドメインは登録された信頼ドメインと一致しません。なりすましの可能性がありますが、これだけで断定するものではありません。",
                 $"表示名: {mailData.DisplayName} / 送信元: {mailData.FromAddress ?? "(不明)"} / 登録済み信頼ドメイン({brand.Name}): {string.Join(", ", brand.TrustedDomains)}",
-                ruleSource: "Brand",
-                impactGroup: BrandImpactGroup,
-                category: RiskCategory.Identity,
-                impactWeight: 15,
-                targetName: brand.Name);
+                Category: "Brand",
+                ImpactGroup: BrandImpactGroup,
+                ScoreCategory: RiskCategory.Identity,
+                ScorePoints: 15,
+                TargetName: brand.Name);
             yield break;
         }
     }

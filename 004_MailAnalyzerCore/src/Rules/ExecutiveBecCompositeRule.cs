@@ -64,7 +64,7 @@ public sealed class ExecutiveBecCompositeRule : ICompositeRule
                 "代表者・役員を名乗る送信元が登録情報と矛盾しているうえ、金銭・ギフトカード・外部チャット誘導に関連する要求が本文に含まれています。"
                 + "ビジネスメール詐欺(BEC)の疑いがあります。送信元が一見正常に見えても、正規アカウントが乗っ取られている可能性は排除できません。",
             Evidence: "該当したIntent: " + string.Join(", ", matchedTriggerIds),
-            Surface: SurfaceNames.Interaction,
+            Category: SurfaceNames.Interaction,
             TargetName: impersonatedName);
     }
 }

@@ -33,6 +33,6 @@ public sealed class ExternalUrlPresenceRule : IAnalysisRule
                 "本文中に検出したURL文字列です。本ツールはURLへアクセスしていません。内容をよく確認してください。",
             Evidence:
                 $"誘導先ドメイン候補: {domainsText}",
-            Surface: SurfaceNames.Url);
+            Category: SurfaceNames.Url);
     }
 }

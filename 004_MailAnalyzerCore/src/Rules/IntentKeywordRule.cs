@@ -62,7 +62,7 @@ public sealed class IntentKeywordRule : IAnalysisRule
             Title: _title,
             Description: _description,
             Evidence: "検出語: " + string.Join(", ", matchedKeywords),
-            Surface: SurfaceNames.Intent,
+            Category: SurfaceNames.Intent,
             ImpactGroup: _impactGroup,
             ScoreCategory: _scoreCategory,
             ScorePoints: _scorePoints);

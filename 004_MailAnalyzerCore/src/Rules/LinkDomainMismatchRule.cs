@@ -45,6 +45,6 @@ public sealed class LinkDomainMismatchRule : IAnalysisRule
                 "本文内のリンク先ドメインが、送信元(From)のドメインとは異なります。メール配信サービスやCDN、短縮URL等、正規のサービスでも発生する場合がありますが、リンクを開く前に送信元をよくご確認ください(本ツールはリンク先へアクセスしていません)。",
             Evidence:
                 $"From domain = {fromDomain} / 誘導先ドメイン候補 = {string.Join(", ", suspiciousDomains)}",
-            Surface: SurfaceNames.Url);
+            Category: SurfaceNames.Url);
     }
 }

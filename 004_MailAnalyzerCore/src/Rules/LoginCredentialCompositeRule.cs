@@ -50,6 +50,6 @@ public sealed class LoginCredentialCompositeRule : ICompositeRule
                 "外部URLへのログイン誘導と、認証情報・認証コード・パスワードに関連する要求が同時に検出されました。送信元が正規に見える場合でも、正規アカウントの乗っ取り、またはフィッシングの疑いがあります。SPF/DKIM/DMARCがpassであっても、この所見が無効になることはありません。",
             Evidence:
                 $"該当したIntent: INTENT_LOGIN_REDIRECT, {string.Join(", ", matchedIds)}",
-            Surface: SurfaceNames.Interaction);
+            Category: SurfaceNames.Interaction);
     }
 }

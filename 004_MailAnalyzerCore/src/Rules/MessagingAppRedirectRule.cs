@@ -49,7 +49,7 @@ public sealed class MessagingAppRedirectRule : IAnalysisRule
                 Title: "外部メッセージアプリへの誘導表現を検出しました",
                 Description: "LINE等の外部メッセージアプリへの誘導と思われる表現が本文に含まれています。業務連絡を装い個人情報の提出を求める手口で使われることがあります。",
                 Evidence: "検出語: " + string.Join(", ", matchedKeywords),
-                Surface: SurfaceNames.Body,
+                Category: SurfaceNames.Body,
                 ScoreCategory: RiskCategory.LinkChannel,
                 ScorePoints: 10);
             // The two IDs are exclusive: a mail with a match in both the body and the signature
@@ -60,7 +60,7 @@ public sealed class MessagingAppRedirectRule : IAnalysisRule
         // 署名領域だけにある場合は本文の誘導表現には当たらないが、
         // 事実は参考情報(Info)として残す。署名欄に連絡先が載るだけの
         // メールは多いため、この所見では加点しない。
-        if (zones.SignatureConfidence != SignatureConfidence.NotFound
+        if (zones.SignatureConfidence != SignatureConfidence.None
             && !string.IsNullOrEmpty(zones.SignatureText))
         {
             // Runs only when a signature was found and has text. Negation markers apply here too,
@@ -76,7 +76,7 @@ public sealed class MessagingAppRedirectRule : IAnalysisRule
                     Title: "署名部分に外部メッセージアプリの連絡先が含まれています",
                     Description: "署名と判断される部分にLINE等の外部メッセージアプリへの言及がありますが、本文中に明示的な誘導要求は検出されていません。署名としての記載である可能性が高いため、参考情報として提示しています(この情報だけでは危険度を加点しません)。",
                     Evidence: "検出語(署名内): " + string.Join(", ", signatureKeywords),
-                    Surface: SurfaceNames.Body);
+                    Category: SurfaceNames.Body);
             }
         }
     }

@@ -69,7 +69,7 @@ public sealed class OwnCompanyImpersonationRule : IContextAnalysisRule
                 RuleId: ruleId,
                 Severity: FindingSeverity.Info,
                 Title: $"自社{roleLabel}なりすましの疑いがある送信元です",
-                Explanation:
+                Description:
                     $"登録済みの{roleLabel}(登録氏名: {person.OfficialName})を名乗っている根拠がありますが、" +
                     "送信元アドレスは登録済みの正式アドレスと一致しません。なりすましの可能性がありますが、これだけで断定するものではありません。",
                 Evidence:
@@ -77,9 +77,9 @@ public sealed class OwnCompanyImpersonationRule : IContextAnalysisRule
                     $"送信元: {mailData.FromAddress ?? "(不明)"} / 登録アドレス: {string.Join(", ", person.EmailAddresses)}" +
                     similarityNote,
                 Category: "Identity",
-                Subcategory: person.IsExecutive ? ExecutiveId : EmployeeId,
-                RiskCategory: RiskCategory.Identity,
-                RiskScore: person.IsExecutive ? 30 : 20,
+                ImpactGroup: person.IsExecutive ? ExecutiveId : EmployeeId,
+                ScoreCategory: RiskCategory.Identity,
+                ScorePoints: person.IsExecutive ? 30 : 20,
                 TargetName: person.IsExecutive ? $"代表者・役員 {person.OfficialName}" : person.OfficialName);
         }
     }

@@ -43,8 +43,8 @@ public sealed class PartnerBecCompositeRule : ICompositeRule
             yield break;
         }
 
-        // Two or three matching intents give AttentionRequired; exactly one gives Caution.
-        FindingSeverity severity = triggeredIntentIds.Count >= 2 ? FindingSeverity.AttentionRequired : FindingSeverity.Caution;
+        // Two or three matching intents give Warning; exactly one gives Caution.
+        FindingSeverity severity = triggeredIntentIds.Count >= 2 ? FindingSeverity.Warning : FindingSeverity.Caution;
         // Only the first partner finding supplies TargetName, even when several partners were
         // claimed.
         string? targetName = baseFindings.FirstOrDefault(f => f.RuleId == PartnerImpersonationRule.Id)?.TargetName;
@@ -53,7 +53,7 @@ public sealed class PartnerBecCompositeRule : ICompositeRule
             RuleId: Id,
             Severity: severity,
             Title: "取引先なりすまし＋重要要求の組み合わせを検出しました",
-            Explanation:
+            Description:
                 "取引先を名乗る送信元が登録済みの正式ドメイン・アドレスと矛盾しているうえ、振込先変更・金銭・認証情報に関連する要求が本文に含まれています。取引先を装った詐欺メールの疑いがあります。振込先変更等の指示は、メール以外の方法で必ず本人確認してください。",
             Evidence:
                 "該当したIntent: " + string.Join(", ", triggeredIntentIds),

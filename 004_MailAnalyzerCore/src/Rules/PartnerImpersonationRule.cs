@@ -71,16 +71,16 @@ public sealed class PartnerImpersonationRule : IContextAnalysisRule
                 RuleId: Id,
                 Severity: FindingSeverity.Caution,
                 Title: "取引先なりすましの疑いがある送信元です",
-                Explanation:
+                Description:
                     $"登録済みの取引先(登録会社名: {partner.CompanyName})を名乗っている根拠がありますが、" +
                     "送信元ドメインは登録済みの正式ドメインと一致しません。なりすましの可能性がありますが、これだけで断定するものではありません。",
                 Evidence:
                     $"名乗りの根拠: {claimBasis} / 送信元ドメイン: {fromDomain} / " +
                     $"登録正式ドメイン: {string.Join(", ", partner.OfficialDomains)}{contactNote}{similarityNote}",
                 Category: "Identity",
-                Subcategory: Id,
-                RiskCategory: RiskCategory.Identity,
-                RiskScore: 25,
+                ImpactGroup: Id,
+                ScoreCategory: RiskCategory.Identity,
+                ScorePoints: 25,
                 TargetName: claimedContact is not null ? $"{partner.CompanyName} {claimedContact.Name}" : partner.CompanyName);
         }
     }

@@ -40,9 +40,9 @@ public static class PrimaryClassificationCalculator
             return PrimaryClassification.AccountCompromiseSuspected;
         }
 
-        // Every non-Normal finding counts here except the Caution spam verdict. This includes the
+        // Every non-Info finding counts here except the Caution spam verdict. This includes the
         // Info spam-verdict finding.
-        bool hasAttentionFindings = findings.Any(f => f.Severity != FindingSeverity.Normal && !ServerSpamVerdictRule.IsFloorOnlyFinding(f));
+        bool hasAttentionFindings = findings.Any(f => f.Severity != FindingSeverity.Info && !ServerSpamVerdictRule.IsFloorOnlyFinding(f));
         if (hasAttentionFindings)
         {
             return PrimaryClassification.OtherSuspiciousMailSuspected;

@@ -9,8 +9,8 @@ public static class RecommendedActionCalculator
     /// </summary>
     public static string? Calculate(IReadOnlyList<AnalysisFinding> findings, PrimaryClassification classification, AttentionLevel level)
     {
-        // A Normal level returns null, so no action is recommended.
-        if (level == AttentionLevel.Normal)
+        // A None level returns null, so no action is recommended.
+        if (level == AttentionLevel.None)
         {
             return null;
         }

@@ -31,12 +31,12 @@ public sealed class ReplyToDomainMismatchRule : IAnalysisRule
                 RuleId: Id,
                 Severity: FindingSeverity.Caution,
                 Title: "Reply-Toが送信元と異なるドメインです",
-                Explanation:
+                Description:
                     "返信先(Reply-To)が送信元(From)と異なるドメインに設定されています。正当な理由がある場合もありますが、なりすましメールでよく使われる手口でもあるため、返信先をよく確認してください。",
                 Evidence: $"From domain = {fromDomain} / Reply-To domain = {replyToDomain}",
                 Category: "Header",
-                RiskCategory: RiskCategory.Routing,
-                RiskScore: 10);
+                ScoreCategory: RiskCategory.Routing,
+                ScorePoints: 10);
         }
     }
 }

@@ -100,7 +100,7 @@ public sealed class ServerSpamVerdictRule : IAnalysisRule
                 RuleId: Id,
                 Severity: FindingSeverity.Caution,
                 Title: "メールサーバーが迷惑メールと判定しています",
-                Explanation:
+                Description:
                     "このメールには、受信側のメールサーバー(SpamAssassin等)が付けた迷惑メール判定があります。"
                     + "迷惑メール判定は広告や不審なメール全般を対象にしたもので、フィッシングやなりすましの有無とは別の情報です。"
                     + "この情報だけでフィッシングやなりすましと断定するものではありません。",
@@ -118,7 +118,7 @@ public sealed class ServerSpamVerdictRule : IAnalysisRule
                 RuleId: Id,
                 Severity: FindingSeverity.Info,
                 Title: "件名にSPAM表記がありますが、メールサーバーの判定ヘッダーは「迷惑メールではない」です",
-                Explanation:
+                Description:
                     "件名の先頭にSPAMの表記がありますが、メールに付いている判定ヘッダーは迷惑メールではないことを示しています。"
                     + "表記は別のメールソフトや転送元が付けた可能性があります。この情報では注意度を変更していません。",
                 Evidence: BuildHeaderEvidence(flags, statuses, subjectMarker: true),
@@ -134,7 +134,7 @@ public sealed class ServerSpamVerdictRule : IAnalysisRule
                 RuleId: Id,
                 Severity: FindingSeverity.Caution,
                 Title: "件名にSPAM表記があります",
-                Explanation:
+                Description:
                     "件名の先頭にSPAMの表記があります。メールソフトやメールサーバーが付けた表記の可能性がありますが、"
                     + "迷惑メールの判定ヘッダーは確認できないため、メールサーバーの判定とは断定できません。"
                     + "この情報だけでフィッシングやなりすましと断定するものではありません。",

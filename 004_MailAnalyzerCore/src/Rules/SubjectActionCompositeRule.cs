@@ -99,7 +99,7 @@ public sealed class SubjectActionCompositeRule : ICompositeRule
 			title,
 			description,
 			"件名Intent＋本文Intent＋外部URLの組み合わせ",
-			FindingCategory.Interaction
+			SurfaceNames.Interaction
 		);
 	}
 }

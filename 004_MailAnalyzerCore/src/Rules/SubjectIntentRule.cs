@@ -77,7 +77,7 @@ public sealed class SubjectIntentRule : IAnalysisRule
 			_title,
 			_description + " 件名だけでは断定せず、本文やリンク先の内容とあわせてご確認ください。",
 			$"件名から検出: {string.Join(", ", matchedKeywords)}",
-			FindingCategory.Subject
+			"Subject"
 		);
 	}
 

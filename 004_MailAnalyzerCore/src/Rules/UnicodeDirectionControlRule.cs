@@ -47,7 +47,7 @@ public sealed class UnicodeDirectionControlRule : IAnalysisRule
 			"表示名に方向制御・不可視文字が含まれています",
 			"表示方法と内部文字列が異なる可能性があります。右横書き言語との混在等、正規の国際化表示でも使われることがあるため、これ単独でなりすまし・偽装を確定するものではありません。",
 			$"検出箇所: {string.Join("・", targets)}",
-			FindingCategory.Identity,
+			"Identity",
 			null,
 			RiskCategory.Identity,
 			10

@@ -50,7 +50,7 @@ public sealed class VoteTakeoverCompositeRule : ICompositeRule
 			"投票・応援依頼＋ログイン/認証誘導の組み合わせを検出しました",
 			"投票・応援を依頼する本文に、外部URLとログイン・認証関連の誘導が同時に含まれています。SNS等で見られる、正規アカウントが乗っ取られて友人・知人になりすまして送信される攻撃と同様の手口である可能性があります。送信元が正規に見えても注意してください。",
 			$"該当したIntent: INTENT_VOTE_OR_SUPPORT_REQUEST, {string.Join(", ", matchedLogin)}",
-			FindingCategory.Interaction
+			SurfaceNames.Interaction
 		);
 	}
 }

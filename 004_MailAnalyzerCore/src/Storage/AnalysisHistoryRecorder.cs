@@ -87,13 +87,13 @@ public sealed class AnalysisHistoryRecorder
             items.Count(i => i.Status == AnalysisHistoryRecordStatus.Failed));
     }
 
-    /// <summary>`Completed`/`Rejected` で結果を得て、元ファイルのハッシュを持つ項目だけを保存対象とする。</summary>
+    /// <summary>`Success`/`PartialSuccess` で結果を得て、元ファイルのハッシュを持つ項目だけを保存対象とする。</summary>
     private static bool IsEligible(MailAnalysisOutcome outcome)
     {
         // An empty RawFileSha256 is treated like null, and such items are never passed to the
         // repository.
         return outcome.Result is not null
-            && (outcome.Status == MailAnalysisStatus.Completed || outcome.Status == MailAnalysisStatus.Rejected)
+            && (outcome.Status == MailAnalysisStatus.Success || outcome.Status == MailAnalysisStatus.PartialSuccess)
             && !string.IsNullOrEmpty(outcome.Result.MailData.RawFileSha256);
     }
 }

@@ -33,7 +33,7 @@ public static class MailIdentityMatcher
             return new MailIdentityComparison(
                 MailIdentityVerdict.SameMail,
                 MailIdentityBasis.SameRawFile,
-                new[] { MailIdentityReason.SameRawFile });
+                new[] { MailIdentityReason.SameRawFileSha256 });
         }
 
         // `is null` binds tighter than `!=`, so this is true only when exactly one side has a
@@ -97,10 +97,10 @@ public static class MailIdentityMatcher
 
         // The basis is fixed now but is only returned if the header and content stage also finds
         // no differences or gaps.
-        var by = haveMessageId ? MailIdentityBasis.MessageIdAndKeys : MailIdentityBasis.TransportKeysOnly;
+        var by = haveMessageId ? MailIdentityBasis.MessageIdWithEvidence : MailIdentityBasis.ContentWithoutMessageId;
         var sameReasons = new List<MailIdentityReason>
         {
-            haveMessageId ? MailIdentityReason.MessageIdAndKeysMatched : MailIdentityReason.TransportKeysMatched,
+            haveMessageId ? MailIdentityReason.MessageIdMatchedWithEvidence : MailIdentityReason.ContentMatchedWithoutMessageId,
         };
         // These are fresh lists, so a second-stage verdict reports only second-stage reasons.
         var sameDifferences = new List<MailIdentityReason>();
@@ -134,7 +134,7 @@ public static class MailIdentityMatcher
     {
         if (existing is null || incoming is null)
         {
-            gaps.Add(existing is null && incoming is null ? MailIdentityReason.ImportantHeadersUnavailableBoth : MailIdentityReason.ImportantHeadersUnavailableOneSide);
+            gaps.Add(existing is null && incoming is null ? MailIdentityReason.HeaderFactsMissing : MailIdentityReason.HeaderFactsOnOneSideOnly);
             return;
         }
 
@@ -205,7 +205,7 @@ public static class MailIdentityMatcher
     {
         if (existing is null || incoming is null)
         {
-            gaps.Add(existing is null && incoming is null ? MailIdentityReason.ContentUnavailableBothFacts : MailIdentityReason.ContentUnavailableOneSideFact);
+            gaps.Add(existing is null && incoming is null ? MailIdentityReason.ContentFactsMissing : MailIdentityReason.ContentFactsOnOneSideOnly);
             return;
         }
 
@@ -343,7 +343,7 @@ public static class MailIdentityMatcher
         // listed in `also`.
         if (sameMailIds.Count == 1)
         {
-            return Result(MailIdentityVerdict.SameMail, matched: sameMailIds[0], also: sameByKeys.Select(c => c.MailId).ToList(), basis: MailIdentityBasis.SameRawFile, reasons: new[] { MailIdentityReason.SameRawFile });
+            return Result(MailIdentityVerdict.SameMail, matched: sameMailIds[0], also: sameByKeys.Select(c => c.MailId).ToList(), basis: MailIdentityBasis.SameRawFile, reasons: new[] { MailIdentityReason.SameRawFileSha256 });
         }
 
         // Two or more raw-file matches are ambiguous. Raw-file ids come first in the list,
@@ -351,7 +351,7 @@ public static class MailIdentityMatcher
         if (sameMailIds.Count > 1)
         {
             IReadOnlyList<string> matchingCandidates = [.. sameMailIds, .. sameByKeys.Select(c => c.MailId)];
-            return Result(MailIdentityVerdict.Ambiguous, candidates: matchingCandidates, reasons: new[] { MailIdentityReason.MultipleMatchingMails });
+            return Result(MailIdentityVerdict.MultipleCandidates, candidates: matchingCandidates, reasons: new[] { MailIdentityReason.MultipleMatchingMails });
         }
 
         if (sameByKeys.Count == 1)
@@ -362,7 +362,7 @@ public static class MailIdentityMatcher
         if (sameByKeys.Count > 1)
         {
             IReadOnlyList<string> matchingCandidates = sameByKeys.Select(c => c.MailId).ToList();
-            return Result(MailIdentityVerdict.Ambiguous, candidates: matchingCandidates, reasons: new[] { MailIdentityReason.MultipleMatchingMails });
+            return Result(MailIdentityVerdict.MultipleCandidates, candidates: matchingCandidates, reasons: new[] { MailIdentityReason.MultipleMatchingMails });
         }
 
         // Undecidable is returned only when no candidate matched. Its reasons are merged across

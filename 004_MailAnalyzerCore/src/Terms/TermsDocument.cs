@@ -31,7 +31,7 @@ public sealed record TermsDocument(TermsVersion Version, string NormalizedText, 
 
         // CRLF must be replaced before lone CR, or each CRLF would become two LFs. Example:
         // "a\r\nb\rc" becomes "a\nb\nc".
-        return text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
+        return text.Replace("\r\n", "\n").Replace('\r', '\n');
     }
 
     /// <summary>正規化済みテキストに対する SHA-256(小文字16進64桁)を計算する。</summary>

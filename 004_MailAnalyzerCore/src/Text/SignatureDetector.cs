@@ -44,23 +44,23 @@ public static class SignatureDetector
         var explicitIndex = FindExplicitDelimiterIndex(lines);
         if (explicitIndex >= 0)
         {
-            var main = string.Join("\n", lines[..explicitIndex]);
+            var main = string.Join("\n", lines.Take(explicitIndex));
             // The delimiter line itself goes at the start of the signature block.
-            var signature = string.Join("\n", lines[explicitIndex..]);
+            var signature = string.Join("\n", lines.Skip(explicitIndex));
             return (main, signature, SignatureConfidence.High);
         }
 
         var trailingBlankIndex = FindTrailingBlankLineIndex(lines);
         if (trailingBlankIndex >= 0)
         {
-            var candidateLines = lines[(trailingBlankIndex + 1)..];
+            var candidateLines = lines.Skip(trailingBlankIndex + 1).ToArray();
             // The block below the blank line must have 1 to 12 lines and show at least two
             // distinct feature categories.
             if (candidateLines.Length > 0
                 && candidateLines.Length <= MaxSignatureBlockLines
                 && CountDistinctSignatureFeatures(candidateLines) >= MinFeatureCategoriesForMediumConfidence)
             {
-                var main = string.Join("\n", lines[..trailingBlankIndex]);
+                var main = string.Join("\n", lines.Take(trailingBlankIndex));
                 var signature = string.Join("\n", candidateLines);
                 return (main, signature, SignatureConfidence.Medium);
             }

@@ -16,7 +16,7 @@ public sealed record UpdateInfo
         Uri downloadPageUrl,
         string zipFileName,
         string sha256,
-        DateOnly publishedAt)
+        DateTime publishedAt)
     {
         SchemaVersion = schemaVersion;
         LatestVersion = latestVersion;
@@ -39,5 +39,5 @@ public sealed record UpdateInfo
     public Uri DownloadPageUrl { get; }
     public string ZipFileName { get; }
     public string Sha256 { get; }
-    public DateOnly PublishedAt { get; }
+    public DateTime PublishedAt { get; }
 }

@@ -407,7 +407,7 @@ public static class UpdateInfoValidator
         return s.ToLowerInvariant();
     }
 
-    private static DateOnly? ReadDate(JsonElement element, List<string> errors)
+    private static DateTime? ReadDate(JsonElement element, List<string> errors)
     {
         var s = GetString(element, "publishedAt", errors);
         if (s == null)
@@ -416,7 +416,7 @@ public static class UpdateInfoValidator
         }
         // Exact format under the invariant culture. Single-digit month or day, a time part, or an
         // impossible calendar day all fail.
-        if (!DateOnly.TryParseExact(s, "yyyy-MM-dd",
+        if (!DateTime.TryParseExact(s, "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var date))
         {

@@ -154,7 +154,7 @@ namespace MailAnalyzer.Readers.Eml
 
                 // The returned array is trimmed to the bytes actually read. An empty file gives a
                 // zero-length array.
-                return (BoundedReadOutcome.Ok, buffer[..offset], null);
+                return (BoundedReadOutcome.Ok, buffer.AsSpan(0, offset).ToArray(), null);
             }
             catch (Exception ex)
             {

@@ -61,7 +61,7 @@ public sealed class CampaignRelationCoordinator
     private CampaignRelationBatch EvaluateCore(CampaignCandidateSearchResult search)
     {
         // 結果0件・検索未完了: 例外を投げずに空のバッチを返す。
-        if (search.Status != CampaignSearchStatus.Completed || search.Candidates.Count == 0)
+        if (search.Status != CampaignCandidateSearchStatus.Completed || search.Candidates.Count == 0)
         {
             return CampaignRelationBatch.Empty(search.CurrentMailId);
         }

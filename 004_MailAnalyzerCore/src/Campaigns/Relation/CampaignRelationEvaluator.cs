@@ -128,7 +128,7 @@ public sealed class CampaignRelationEvaluator
         {
             var band = _policy.BandFor(mailsWithValue);
             var (strength, reason) = FrequencyStrength(RelationEvidenceKind.UrlHost, band);
-            return new RelationEvidence(RelationEvidenceKind.UrlHost, RelationEvidenceCategory.InfrastructureReference,
+            return new RelationEvidence(RelationEvidenceKind.UrlHost, RelationEvidenceCategory.LinkInfrastructure,
                 RelationEvidenceNature.Positive, strength, e.ComparisonKey, e.CurrentValue, e.CandidateValue,
                 band, mailsWithValue, UrlHostRole.Unknown, null, false, reason);
         }
@@ -143,7 +143,7 @@ public sealed class CampaignRelationEvaluator
                 RelationEvidenceNature.Contextual, caseStrength, e.ComparisonKey, e.CurrentValue, e.CandidateValue,
                 FeatureFrequencyBand.KnownShared, mailsWithValue, role, null, false, roleName);
         }
-        return new RelationEvidence(RelationEvidenceKind.UrlHost, RelationEvidenceCategory.InfrastructureReference,
+        return new RelationEvidence(RelationEvidenceKind.UrlHost, RelationEvidenceCategory.LinkInfrastructure,
             RelationEvidenceNature.Positive, caseStrength, e.ComparisonKey, e.CurrentValue, e.CandidateValue,
             FeatureFrequencyBand.KnownShared, mailsWithValue, role, null, false, roleName);
     }
@@ -296,8 +296,8 @@ public sealed class CampaignRelationEvaluator
             : RelationEvidenceStrength.Reference;
 
         evidence.Add(new RelationEvidence(
-            RelationEvidenceKind.TemporalProximity,
-            RelationEvidenceCategory.TemporalContext,
+            RelationEvidenceKind.TimeProximity,
+            RelationEvidenceCategory.Temporal,
             RelationEvidenceNature.Contextual,
             strength,
             $"{delta.TotalHours:0.0}h", null, null, null, null, null, proximity, false,
@@ -409,6 +409,9 @@ public sealed class CampaignRelationEvaluator
         // Any BrandAndContent item counts here, whatever its strength, including brand-official
         // URL hosts.
         var hasContextual = evidence.Any(e => e.Category == RelationEvidenceCategory.BrandAndContent);
+        var hasContextualBeyondSharedAssets = evidence.Any(e => e.Category == RelationEvidenceCategory.BrandAndContent
+            && e.FrequencyBand != FeatureFrequencyBand.KnownShared);
+        var sharedAssetsOnly = evidence.Any(e => e.Kind == RelationEvidenceKind.SharedAssetLinksOnly);
         var hasTemporalSupport = evidence.Any(e => e.TemporalProximity is { } p && p <= _policy.SupportingTemporalMaxBand);
         // Redundant and downgraded items still count here, because this checks only that some
         // positive or contextual evidence exists.
@@ -424,7 +427,8 @@ public sealed class CampaignRelationEvaluator
             if (moderateCats < rule.MinModerateCategories) continue;
             if (weakCats < rule.MinWeakCategories) continue;
             if (rule.RequiresSupportingSignal && !(hasContextual || hasTemporalSupport)) continue;
-            if (rule.RequiresContextual && !hasContextual) continue;
+            if (rule.RequiresContextual && !(rule.PreventedBySharedAssets ? hasContextualBeyondSharedAssets : hasContextual)) continue;
+            if (rule.OnlySharedAssets && !sharedAssetsOnly) continue;
             if (rule.RequiresAnyPositive && !hasAnyPositive) continue;
             if (rule.RequiresEnoughComparableFields && !hasComparableEnough) continue;
 

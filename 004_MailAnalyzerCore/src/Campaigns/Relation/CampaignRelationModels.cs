@@ -53,7 +53,7 @@ public sealed record CampaignRelationResult(
     /// the filter and builds a new list.
     /// </summary>
     public IReadOnlyList<RelationEvidence> StrengtheningEvidence =>
-        Evidence.Where(e => e.Nature == RelationEvidenceNature.Strengthening && !e.IsRedundant).ToList();
+        Evidence.Where(e => e.Nature == RelationEvidenceNature.Positive && !e.IsRedundant).ToList();
     public IReadOnlyList<RelationEvidence> ContextualEvidence =>
         Evidence.Where(e => e.Nature == RelationEvidenceNature.Contextual).ToList();
     /// <summary>

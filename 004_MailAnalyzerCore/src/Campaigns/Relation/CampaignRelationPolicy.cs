@@ -61,7 +61,7 @@ public sealed record CampaignRelationPolicy
     public TimeSpan SameWeekWithin { get; init; } = TimeSpan.FromDays(7);
     public TemporalProximity SupportingTemporalMaxBand { get; init; } = TemporalProximity.Close;
 
-    public IReadOnlySet<RelationEvidenceCategory> TechnicalCategories { get; init; } =
+    public ISet<RelationEvidenceCategory> TechnicalCategories { get; init; } =
         new HashSet<RelationEvidenceCategory>
         {
             RelationEvidenceCategory.AddressAndRoute,
@@ -78,22 +78,22 @@ public sealed record CampaignRelationPolicy
     public IReadOnlyList<RelationLevelRule> LevelRules { get; init; } =
     new RelationLevelRule[]
     {
-        new("HIGH_STRONG_PLUS_SECOND_CATEGORY", RelationLevel.High, MinStrong: 1, MinModerate: 2, MinWeakTechnical: 0,
-            RequiresSupportingTemporal: false, OnlyContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
-        new("HIGH_THREE_MODERATE_CATEGORIES", RelationLevel.High, MinStrong: 0, MinModerate: 3, MinWeakTechnical: 0,
-            RequiresSupportingTemporal: false, OnlyContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
-        new("MEDIUM_STRONG_SINGLE_CATEGORY", RelationLevel.Medium, MinStrong: 1, MinModerate: 0, MinWeakTechnical: 0,
-            RequiresSupportingTemporal: false, OnlyContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
-        new("MEDIUM_TWO_MODERATE_CATEGORIES", RelationLevel.Medium, MinStrong: 0, MinModerate: 2, MinWeakTechnical: 0,
-            RequiresSupportingTemporal: false, OnlyContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
-        new("MEDIUM_MODERATE_WITH_SUPPORT", RelationLevel.Medium, MinStrong: 0, MinModerate: 1, MinWeakTechnical: 0,
-            RequiresSupportingTemporal: true, OnlyContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
-        new("LOW_WEAK_TECHNICAL", RelationLevel.Low, MinStrong: 0, MinModerate: 0, MinWeakTechnical: 1,
-            RequiresSupportingTemporal: false, OnlyContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
-        new("LOW_CONTEXTUAL_ONLY", RelationLevel.Low, MinStrong: 0, MinModerate: 0, MinWeakTechnical: 0,
-            RequiresSupportingTemporal: false, OnlyContextual: true, OnlySharedAssets: false, PreventedBySharedAssets: true),
-        new("LOW_SHARED_ASSETS_ONLY", RelationLevel.Low, MinStrong: 0, MinModerate: 0, MinWeakTechnical: 0,
-            RequiresSupportingTemporal: false, OnlyContextual: false, OnlySharedAssets: true, PreventedBySharedAssets: true),
+        new("HIGH_STRONG_PLUS_SECOND_CATEGORY", RelationLevel.High, MinStrongCategories: 1, MinModerateCategories: 2, MinWeakCategories: 0,
+            RequiresSupportingSignal: false, RequiresContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
+        new("HIGH_THREE_MODERATE_CATEGORIES", RelationLevel.High, MinStrongCategories: 0, MinModerateCategories: 3, MinWeakCategories: 0,
+            RequiresSupportingSignal: false, RequiresContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
+        new("MEDIUM_STRONG_SINGLE_CATEGORY", RelationLevel.Medium, MinStrongCategories: 1, MinModerateCategories: 0, MinWeakCategories: 0,
+            RequiresSupportingSignal: false, RequiresContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
+        new("MEDIUM_TWO_MODERATE_CATEGORIES", RelationLevel.Medium, MinStrongCategories: 0, MinModerateCategories: 2, MinWeakCategories: 0,
+            RequiresSupportingSignal: false, RequiresContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
+        new("MEDIUM_MODERATE_WITH_SUPPORT", RelationLevel.Medium, MinStrongCategories: 0, MinModerateCategories: 1, MinWeakCategories: 0,
+            RequiresSupportingSignal: true, RequiresContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
+        new("LOW_WEAK_TECHNICAL", RelationLevel.Low, MinStrongCategories: 0, MinModerateCategories: 0, MinWeakCategories: 1,
+            RequiresSupportingSignal: false, RequiresContextual: false, OnlySharedAssets: false, PreventedBySharedAssets: false),
+        new("LOW_CONTEXTUAL_ONLY", RelationLevel.Low, MinStrongCategories: 0, MinModerateCategories: 0, MinWeakCategories: 0,
+            RequiresSupportingSignal: false, RequiresContextual: true, OnlySharedAssets: false, PreventedBySharedAssets: true),
+        new("LOW_SHARED_ASSETS_ONLY", RelationLevel.Low, MinStrongCategories: 0, MinModerateCategories: 0, MinWeakCategories: 0,
+            RequiresSupportingSignal: false, RequiresContextual: false, OnlySharedAssets: true, PreventedBySharedAssets: true),
     };
 
     public IReadOnlyList<KnownUrlHost> KnownUrlHosts { get; init; } = KnownUrlHostCatalog.DefaultEntries;

@@ -8,8 +8,8 @@ public static class KnownUrlHostCatalog
 {
     public static IReadOnlyList<KnownUrlHost> DefaultEntries { get; } =
     [
-        new("www.saisoncard.co.jp", UrlHostRole.BrandOfficial, RegisteredDomain: "saisoncard.co.jp"),
-        new("www.rakuten-card.co.jp", UrlHostRole.BrandOfficial, RegisteredDomain: "rakuten-card.co.jp"),
+        new("www.saisoncard.co.jp", UrlHostRole.BrandOfficial, BrandDomain: "saisoncard.co.jp"),
+        new("www.rakuten-card.co.jp", UrlHostRole.BrandOfficial, BrandDomain: "rakuten-card.co.jp"),
         new("image.card.jp.rakuten-static.com", UrlHostRole.CdnOrStatic),
         new("m.media-amazon.com", UrlHostRole.CdnOrStatic),
         new("r10.to", UrlHostRole.RedirectOrShortener),

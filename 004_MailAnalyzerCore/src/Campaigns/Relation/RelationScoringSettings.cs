@@ -20,7 +20,9 @@ public sealed record StrengthByFrequency(
 }
 
 /// <summary>
-/// Every minimum defaults to zero and every requirement to false.
+/// Every minimum defaults to zero and every requirement to false. OnlySharedAssets requires the
+/// SharedAssetLinksOnly evidence; PreventedBySharedAssets keeps evidence from known shared URL
+/// hosts (the KnownShared band) from satisfying RequiresContextual.
 /// </summary>
 public sealed record RelationLevelRule(
     string Name,
@@ -31,5 +33,7 @@ public sealed record RelationLevelRule(
     bool RequiresSupportingSignal = false,
     bool RequiresContextual = false,
     bool RequiresAnyPositive = false,
-    bool RequiresEnoughComparableFields = false
+    bool RequiresEnoughComparableFields = false,
+    bool OnlySharedAssets = false,
+    bool PreventedBySharedAssets = false
 );
