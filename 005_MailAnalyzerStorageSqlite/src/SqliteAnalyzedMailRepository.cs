@@ -131,7 +131,7 @@ last_saved_at_utc = $now
             // Candidates are filtered by Message-ID and by a date in the same second.
             var resolution = MailIdentityMatcher.Resolve(facts, LoadCandidates(connection, transaction, facts, mail.MessageId));
             verdict = resolution.Verdict;
-            if (resolution.Verdict == MailIdentityVerdict.Same && resolution.MatchedMailId is { } matchedId)
+            if (resolution.Verdict == MailIdentityVerdict.SameMail && resolution.MatchedMailId is { } matchedId)
             {
                 // 同一実体は既存のメールレコードに集約し、こちら側のSHA-256をぶら下げるだけにする。
                 mailId = matchedId;
@@ -173,15 +173,15 @@ last_saved_at_utc = $now
         }
 
         transaction.Commit();
-        // A newly created record reports DuplicateMay. No analysis written reports
-        // IdenticalSkipped. A replaced analysis for a version that already had one reports
-        // RuleSetUpdated, even when the version is unchanged. Everything else reports New, which
-        // includes a new rule-set version added to an existing mail.
+        // A newly created record reports NewMail. No analysis written reports SourceUpdated. A
+        // replaced analysis for a version that already had one reports AnalysisReplaced, even when
+        // the version is unchanged. Everything else reports AnalysisAdded, which includes a new
+        // rule-set version added to an existing mail.
         var kind = identityConflict
-            ? AnalyzedMailSaveKind.DuplicateMay
+            ? AnalyzedMailSaveKind.NewMail
             : !analysisWrote
-                ? AnalyzedMailSaveKind.IdenticalSkipped
-                : hadAnalysis ? AnalyzedMailSaveKind.RuleSetUpdated : AnalyzedMailSaveKind.New;
+                ? AnalyzedMailSaveKind.SourceUpdated
+                : hadAnalysis ? AnalyzedMailSaveKind.AnalysisReplaced : AnalyzedMailSaveKind.AnalysisAdded;
         return new AnalyzedMailSaveResult(mailId, kind)
         {
             IdentityVerdict = verdict,
@@ -263,7 +263,7 @@ last_saved_at_utc = $now
 
             // Each candidate is compared with the stored mail on its own, so several ids can be
             // returned.
-            if (MailIdentityMatcher.Compare(candidate.Facts, incoming).Verdict == MailIdentityVerdict.Same)
+            if (MailIdentityMatcher.Compare(candidate.Facts, incoming).Verdict == MailIdentityVerdict.SameMail)
             {
                 result.Add(candidate.MailId);
             }
@@ -667,7 +667,7 @@ ON CONFLICT(mail_id) DO UPDATE SET key_version = $version, identity_key = $key, 
     /// sources row for its own hash, built from the mail row's timestamps, and an identity row
     /// computed from stored facts without content, so no content hashes are written for it.
     /// </summary>
-    private static void EnsureCanonicalRows(SqliteConnection connection, SqliteTransaction transaction, string mailId, DateTimeOffset now)
+    internal static void EnsureCanonicalRows(SqliteConnection connection, SqliteTransaction transaction, string mailId, DateTimeOffset now)
     {
         Execute(
             connection,

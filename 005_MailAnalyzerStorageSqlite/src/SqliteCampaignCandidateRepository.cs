@@ -25,7 +25,7 @@ public sealed class SqliteCampaignCandidateRepository : ICampaignCandidateReposi
             [CampaignEvidenceType.ReturnPathDomain] = ("return_path_domain", "return_path_domain"),
             [CampaignEvidenceType.XMailer] = ("x_mailer_normalized", "x_mailer"),
             [CampaignEvidenceType.UserAgent] = ("user_agent_normalized", "user_agent"),
-            [CampaignEvidenceType.Subject] = ("subject_normalized", "subject")
+            [CampaignEvidenceType.SubjectNormalized] = ("subject_normalized", "subject")
         };
 
     public SqliteCampaignCandidateRepository(SqliteAnalysisDatabase database) => _database = database;
@@ -99,7 +99,7 @@ public sealed class SqliteCampaignCandidateRepository : ICampaignCandidateReposi
         // GROUP BY.
         return type switch
         {
-            CampaignEvidenceType.SourceIpAddress =>
+            CampaignEvidenceType.ObservedSourceIpCandidate =>
                 "SELECT i.mail_id, i.ip_address AS candidate_value, i.source_header_excerpt, m.mail_date_utc\n" +
                 "FROM mail_source_ip_candidates i\n" +
                 "JOIN analyzed_mails m ON m.mail_id = i.mail_id\n" +
@@ -116,7 +116,7 @@ public sealed class SqliteCampaignCandidateRepository : ICampaignCandidateReposi
                 "ORDER BY m.mail_date_utc DESC, i.mail_id, i.ordinal;",
 
             // Sibling domains are matched by exact URL host only.
-            CampaignEvidenceType.SiblingDomain =>
+            CampaignEvidenceType.UrlHost =>
                 "SELECT u.mail_id, u.host AS candidate_value, NULL AS source_header_excerpt, m.mail_date_utc\n" +
                 "FROM mail_urls u\n" +
                 "JOIN analyzed_mails m ON m.mail_id = u.mail_id\n" +
