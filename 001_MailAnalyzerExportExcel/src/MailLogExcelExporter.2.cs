@@ -11,7 +11,7 @@ public sealed partial class MailLogExcelExporter
     private static string? SummarizeFindings(IReadOnlyList<AnalysisFinding> findings)
     {
         var highlights = findings
-            .Where(f => f.Severity != FindingSeverity.Information)
+            .Where(f => f.Severity != FindingSeverity.Info)
             .Select(f => f.Title)
             .ToList();
 
@@ -25,7 +25,7 @@ public sealed partial class MailLogExcelExporter
         {
             MailAnalysisStatus.Success => "解析完了",
             MailAnalysisStatus.PartialSuccess => "一部解析制限あり",
-            MailAnalysisStatus.ParseFailed => "解析できませんでした",
+            MailAnalysisStatus.InputParseFailed => "解析できませんでした",
             MailAnalysisStatus.UnsupportedFormat => "対応していない形式です",
             MailAnalysisStatus.InternalError => "内部エラー",
             MailAnalysisStatus.FileNotFound => "ファイルが見つかりません",

@@ -41,7 +41,7 @@ public sealed partial class MailLogExcelExporter
             var result = item.Outcome.Result;
             var excelTimestamp = ResolveExcelTimestamp(timestampResolver, mailData);
             var findings = result?.Findings ?? Array.Empty<AnalysisFinding>();
-            var isAnalyzed = item.Outcome.Status is MailAnalysisStatus.Completed or MailAnalysisStatus.DetectedOnly;
+            var isAnalyzed = item.Outcome.Status is MailAnalysisStatus.Success or MailAnalysisStatus.PartialSuccess;
             var attentionLevel = MapAttentionLevelDisplay(item.Outcome, isAnalyzed);
             var riskScore = isAnalyzed ? result?.RiskScore?.Total : null;
             var primaryClassification = isAnalyzed

@@ -462,13 +462,13 @@ public sealed partial class MailLogExcelExporter
 
     private static string MapPrimaryClassificationDisplay(PrimaryClassification classification) => classification switch
     {
-        PrimaryClassification.InternalImpersonation => "自社・社員なりすまし疑い",
-        PrimaryClassification.BusinessPartnerImpersonation => "取引先なりすまし疑い",
-        PrimaryClassification.BrandImpersonation => "有名企業・ブランド偽装疑い",
-        PrimaryClassification.AccountCompromiseOrBec => "アカウント侵害・BEC疑い",
-        PrimaryClassification.SuspiciousNeedsReview => "その他の要確認事項",
-        PrimaryClassification.NoSignificantFindings => "目立った所見なし",
-        PrimaryClassification.SpamLike => "迷惑メール判定のみ",
+        PrimaryClassification.OwnCompanyImpersonationSuspected => "自社・社員なりすまし疑い",
+        PrimaryClassification.PartnerImpersonationSuspected => "取引先なりすまし疑い",
+        PrimaryClassification.BrandImpersonationSuspected => "有名企業・ブランド偽装疑い",
+        PrimaryClassification.AccountCompromiseSuspected => "アカウント侵害・BEC疑い",
+        PrimaryClassification.OtherSuspiciousMailSuspected => "その他の要確認事項",
+        PrimaryClassification.NoNotableFindings => "目立った所見なし",
+        PrimaryClassification.ServerSpamJudged => "迷惑メール判定のみ",
         _ => "不明"
     };
 
@@ -488,9 +488,9 @@ public sealed partial class MailLogExcelExporter
     private static string MapAttentionLevelDisplay(AttentionLevel level) => level switch
     {
         AttentionLevel.None => "色なし",
-        AttentionLevel.Watch => "黄色",
-        AttentionLevel.Medium => "オレンジ",
-        AttentionLevel.Warning => "赤",
+        AttentionLevel.Caution => "黄色",
+        AttentionLevel.Warning => "オレンジ",
+        AttentionLevel.HighWarning => "赤",
         _ => "判定不能"
     };
 
