@@ -59,7 +59,7 @@ public sealed partial class MailLogExcelExporter
         ("E", ("E53935", "FFFFFF")),
     ];
 
-    /// <summary>行の色に使うカテゴリの優先順(先にあるものほど重い)。</summary>
+    /// <summary>行の色に使うカテゴリの優先順(先にあるものほど重い)。色は画面の確認ポイントのカテゴリ色と同じ。</summary>
     private static readonly FindingCategory[] CategoryColorPriority =
     [
         FindingCategory.Bec, FindingCategory.Impersonation, FindingCategory.Url, FindingCategory.Authentication,
@@ -68,21 +68,21 @@ public sealed partial class MailLogExcelExporter
 
     private static readonly Dictionary<FindingCategory, string> CategoryFillHexColors = new()
     {
-        [FindingCategory.Impersonation] = "F3E5F5",
-        [FindingCategory.Authentication] = "E8EAF6",
-        [FindingCategory.Intent] = "E0F2F1",
-        [FindingCategory.Url] = "E3F2FD",
-        [FindingCategory.Bec] = "FCE4EC",
+        [FindingCategory.Impersonation] = "E8EAF6",
+        [FindingCategory.Authentication] = "F3E5F5",
+        [FindingCategory.Intent] = "E3F2FD",
+        [FindingCategory.Url] = "E0F2F1",
+        [FindingCategory.Bec] = "ECEFF1",
         [FindingCategory.Information] = "F5F5F5",
     };
 
     private static readonly Dictionary<FindingCategory, string> CategoryFontHexColors = new()
     {
-        [FindingCategory.Impersonation] = "6A1B9A",
-        [FindingCategory.Authentication] = "283593",
-        [FindingCategory.Intent] = "00695C",
-        [FindingCategory.Url] = "1565C0",
-        [FindingCategory.Bec] = "AD1457",
+        [FindingCategory.Impersonation] = "283593",
+        [FindingCategory.Authentication] = "6A1B9A",
+        [FindingCategory.Intent] = "1565C0",
+        [FindingCategory.Url] = "00695C",
+        [FindingCategory.Bec] = "37474F",
         [FindingCategory.Information] = "616161",
     };
 

@@ -94,7 +94,22 @@ public sealed class AdBannerControl : Control
 
     /// <summary>現在のクライアント幅・高さ・DPI から算出した配置情報。</summary>
     public AdBannerLayout CurrentLayout => TaltaRoPromotion.Layout(
-        ClientSize.Width, ClientSize.Height, DeviceDpi / 96f);
+        ClientSize.Width, ClientSize.Height, DpiScale);
+
+    /// <summary>画面の DPI の倍率(96dpi で 1)。Mono の Windows Forms には Control.DeviceDpi がないため Graphics から読む。</summary>
+    private float DpiScale
+    {
+        get
+        {
+            if (!IsHandleCreated)
+            {
+                return 1f;
+            }
+
+            using var graphics = CreateGraphics();
+            return graphics.DpiX / 96f;
+        }
+    }
 
     /// <summary>右端に寄せて縦中央に置く帯の矩形。表示しない配置では <see cref="Rectangle.Empty"/>。</summary>
     public Rectangle BannerBounds

@@ -89,7 +89,7 @@ public class MainForm : Form
     {
         _updateNoticeCoordinator = updateNoticeCoordinator;
         _updateLinkOpener = updateLinkOpener;
-        _termsViewerOpener = termsViewerOpener ?? new TermsViewerOpener(TermsViewerCatalog.Build(AppContext.BaseDirectory));
+        _termsViewerOpener = termsViewerOpener ?? new TermsViewerOpener(TermsViewerCatalog.Build(AppContext.BaseDirectory, null));
         _analysisService = analysisService;
         _historyRecorder = historyRecorder;
         _candidateFinder = candidateFinder;
@@ -206,7 +206,7 @@ public class MainForm : Form
         }
         var excelPath = dialog.FileName;
         // 一括解析の全件(成功・一部制限あり・解析不能/エラー)をそのままExcelへ渡す。
-        var batchResult = new BatchAnalysisResult(BatchAnalysisStatus.Completed, _currentBatchItems, _currentBatchItems.Count, _currentBatchItems.Count);
+        var batchResult = new BatchAnalysisResult(BatchAnalysisStatus.Completed, _currentBatchItems, _currentBatchItems.Count, _currentBatchItems.Count, null);
         SetBusy(true);
         try
         {
@@ -243,7 +243,7 @@ public class MainForm : Form
         var excelPath = dialog.FileName;
         // This is the same whole-batch wrapper as the append-to-existing path, so both exports
         // include failed and partial items.
-        var batchResult = new BatchAnalysisResult(BatchAnalysisStatus.Completed, _currentBatchItems, _currentBatchItems.Count, _currentBatchItems.Count);
+        var batchResult = new BatchAnalysisResult(BatchAnalysisStatus.Completed, _currentBatchItems, _currentBatchItems.Count, _currentBatchItems.Count, null);
         SetBusy(true);
         try
         {
@@ -453,7 +453,7 @@ public class MainForm : Form
                     .ToList();
                 // 候補検索に成功したメールだけ、候補との関連を評価する。
                 var relations = candidates?
-                    .Select(c => c is not null && c.Status == CampaignCandidateSearchStatus.Success && _relationCoordinator is not null
+                    .Select(c => c is not null && c.Status == CampaignCandidateSearchStatus.Completed && _relationCoordinator is not null
                         ? _relationCoordinator.EvaluateCandidates(c)
                         : null)
                     .ToList();
@@ -509,7 +509,7 @@ public class MainForm : Form
 
         // Over the limit, the current items are cleared as well, so Excel export reports nothing
         // to export instead of sending the previous batch.
-        if (batchResult.Status == BatchAnalysisStatus.SelectionLimitExceeded)
+        if (batchResult.Status == BatchAnalysisStatus.RejectedTooManyFiles)
         {
             _currentBatchItems = Array.Empty<BatchAnalysisItem>();
             _resultList.SetRows(Array.Empty<ResultListRow>());
@@ -523,9 +523,9 @@ public class MainForm : Form
         _currentBatchItems = batchResult.Items;
         _resultList.SetRows(AnalysisResultListPresenter.CreateRows(_currentBatchItems, _timestampResolver));
         var successCount = _currentBatchItems.Count(i => i.Outcome.Status == MailAnalysisStatus.Success);
-        var partialCount = _currentBatchItems.Count(i => i.Outcome.Status == MailAnalysisStatus.SucceededWithLimitations);
+        var partialCount = _currentBatchItems.Count(i => i.Outcome.Status == MailAnalysisStatus.PartialSuccess);
         // Every status other than the two counted above falls into this bucket. For example, 10
-        // items with 6 Success and 1 SucceededWithLimitations give 3 here.
+        // items with 6 Success and 1 PartialSuccess give 3 here.
         var failedCount = _currentBatchItems.Count - successCount - partialCount;
         lblBatchSummary.ForeColor = Color.Black;
         lblBatchSummary.Text = $"{_currentBatchItems.Count}件解析: 解析完了 {successCount}件 / " +
@@ -569,13 +569,13 @@ public class MainForm : Form
             return;
         }
         var successResults = candidateResults.Where(r => r is not null
-            && r.Status == CampaignCandidateSearchStatus.Success).ToList();
+            && r.Status == CampaignCandidateSearchStatus.Completed).ToList();
         var foundCount = successResults.Count(r => r!.QualifiedCandidateCount > 0);
-        // Only DatabaseError and NotInitialized count as failures. Any other non-success status is
+        // Only Failed and MailNotFound count as failures. Any other non-success status is
         // counted neither as found nor as failed.
         var failedCount = candidateResults.Count(r => r is not null
-            && r.Status is CampaignCandidateSearchStatus.DatabaseError
-                or CampaignCandidateSearchStatus.NotInitialized);
+            && r.Status is CampaignCandidateSearchStatus.Failed
+                or CampaignCandidateSearchStatus.MailNotFound);
         lblBatchSummary.Text += $" / 過去メール候補ありのメール: {foundCount}件(詳細は「過去メール候補」タブ)";
         if (failedCount > 0)
         {

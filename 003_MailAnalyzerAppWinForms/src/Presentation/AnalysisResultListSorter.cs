@@ -45,15 +45,15 @@ public static class AnalysisResultListSorter
             _ => 0,
         };
 
-    /// <summary>結果状態の昇順順位: エラー、要確認、SKIP、作成失敗、OK、作成準備、非対象。</summary>
+    /// <summary>結果状態の昇順順位: 内部エラー、一部制限あり、非対応形式、解析失敗、解析完了、ファイルなし、その他。</summary>
     public static int StatusOrder(MailAnalysisStatus status) => status switch
     {
-        MailAnalysisStatus.Error => 0,
-        MailAnalysisStatus.NeedsAttention => 1,
-        MailAnalysisStatus.Skipped => 2,
-        MailAnalysisStatus.WriteFailed => 3,
-        MailAnalysisStatus.Ok => 4,
-        MailAnalysisStatus.WritePrepared => 5,
+        MailAnalysisStatus.InternalError => 0,
+        MailAnalysisStatus.PartialSuccess => 1,
+        MailAnalysisStatus.UnsupportedFormat => 2,
+        MailAnalysisStatus.InputParseFailed => 3,
+        MailAnalysisStatus.Success => 4,
+        MailAnalysisStatus.FileNotFound => 5,
         _ => 6,
     };
 

@@ -20,9 +20,9 @@ public static class AnalysisResultPresenter
     {
         var (statusLabel, statusBack, statusFore) = MapStatus(outcome.Status);
 
-        // 判定が成立しない状態（Success / Limited 以外）では
+        // 判定が成立しない状態（Success / PartialSuccess 以外）では
         // 注意度を「参照できない状態」として返す（P0-03 — 未解析とは区別する）
-        var meaningful = outcome.Status is MailAnalysisStatus.Success or MailAnalysisStatus.Limited;
+        var meaningful = outcome.Status is MailAnalysisStatus.Success or MailAnalysisStatus.PartialSuccess;
 
         // These defaults stand whenever the status is not meaningful or there is no result. They
         // must match the "ー"/Gainsboro values in Idle and UnexpectedGuiError so that all
@@ -136,9 +136,9 @@ public static class AnalysisResultPresenter
         return status switch
         {
             MailAnalysisStatus.Success => ("解析完了", System.Drawing.Color.FromArgb(0xE0, 0xF5, 0xE0), System.Drawing.Color.FromArgb(0x1B, 0x5E, 0x20)),
-            MailAnalysisStatus.Limited => ("一部解析制限あり", System.Drawing.Color.FromArgb(0xE3, 0xF2, 0xFD), System.Drawing.Color.FromArgb(0x15, 0x43, 0x60)),
-            MailAnalysisStatus.Failed => ("解析できませんでした", System.Drawing.Color.FromArgb(0x78, 0x14, 0x14), System.Drawing.Color.White),
-            MailAnalysisStatus.UnsupportedFile => ("対応していない形式です", System.Drawing.Color.FromArgb(0x85, 0x64, 0x04), System.Drawing.Color.White),
+            MailAnalysisStatus.PartialSuccess => ("一部解析制限あり", System.Drawing.Color.FromArgb(0xE3, 0xF2, 0xFD), System.Drawing.Color.FromArgb(0x15, 0x43, 0x60)),
+            MailAnalysisStatus.InputParseFailed => ("解析できませんでした", System.Drawing.Color.FromArgb(0x78, 0x14, 0x14), System.Drawing.Color.White),
+            MailAnalysisStatus.UnsupportedFormat => ("対応していない形式です", System.Drawing.Color.FromArgb(0x85, 0x64, 0x04), System.Drawing.Color.White),
             MailAnalysisStatus.FileNotFound => ("ファイルが見つかりません", System.Drawing.Color.FromArgb(0x78, 0x14, 0x14), System.Drawing.Color.White),
             MailAnalysisStatus.InternalError => ("内部エラー", System.Drawing.Color.FromArgb(0x42, 0x42, 0x42), System.Drawing.Color.White),
             _ => ("不明な状態", System.Drawing.Color.DimGray, System.Drawing.Color.White),
@@ -154,9 +154,9 @@ public static class AnalysisResultPresenter
         return level switch
         {
             AttentionLevel.None => System.Drawing.Color.FromArgb(0xF5, 0xF5, 0xF5),
-            AttentionLevel.Yellow => System.Drawing.Color.FromArgb(0xFF, 0xF9, 0xE1),
-            AttentionLevel.Orange => System.Drawing.Color.FromArgb(0xFF, 0xEC, 0xD6),
-            AttentionLevel.Red => System.Drawing.Color.FromArgb(0xFD, 0xE4, 0xE3),
+            AttentionLevel.Caution => System.Drawing.Color.FromArgb(0xFF, 0xF9, 0xE1),
+            AttentionLevel.Warning => System.Drawing.Color.FromArgb(0xFF, 0xEC, 0xD6),
+            AttentionLevel.HighWarning => System.Drawing.Color.FromArgb(0xFD, 0xE4, 0xE3),
             _ => System.Drawing.Color.FromArgb(0xF5, 0xF5, 0xF5),
         };
     }
@@ -168,11 +168,11 @@ public static class AnalysisResultPresenter
         {
             AttentionLevel.None => ("色なし", System.Drawing.Color.White, System.Drawing.Color.Black,
                 "現時点で強い注意要素を検出していません。ただし、これは安全を保証するものではありません。内容に違和感がある場合はご確認ください。"),
-            AttentionLevel.Yellow => ("黄色", System.Drawing.Color.FromArgb(0xFF, 0xEB, 0x3B), System.Drawing.Color.Black,
+            AttentionLevel.Caution => ("黄色", System.Drawing.Color.FromArgb(0xFF, 0xEB, 0x3B), System.Drawing.Color.Black,
                 "軽微な注意要素を検出しました。内容をあわせてご確認ください。"),
-            AttentionLevel.Orange => ("オレンジ", System.Drawing.Color.FromArgb(0xFF, 0x98, 0x00), System.Drawing.Color.Black,
+            AttentionLevel.Warning => ("オレンジ", System.Drawing.Color.FromArgb(0xFF, 0x98, 0x00), System.Drawing.Color.Black,
                 "複数の注意要素を検出しました。内容をよくご確認ください。"),
-            AttentionLevel.Red => ("赤", System.Drawing.Color.FromArgb(0xE5, 0x39, 0x35), System.Drawing.Color.White,
+            AttentionLevel.HighWarning => ("赤", System.Drawing.Color.FromArgb(0xE5, 0x39, 0x35), System.Drawing.Color.White,
                 "強い警告要素を検出しました。ただし、これは自動解析による注意喚起であり、詐欺や危険の確定を意味するものではありません。誤検知の可能性もあります。"),
             _ => ("不明", System.Drawing.Color.Gray, System.Drawing.Color.White, string.Empty),
         };
@@ -200,12 +200,12 @@ public static class AnalysisResultPresenter
         return category switch
         {
             // 落ち着いた淡色で統一（極端に濃い赤・黄色・オレンジ・青・緑は警告判定以外に使わない方針）。
-            FindingCategory.AuthenticationFailure => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xF3, 0xE5, 0xF5), System.Drawing.Color.FromArgb(0x6A, 0x1B, 0x9A)),
-            FindingCategory.TrackingInformation => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xE0, 0xF2, 0xF1), System.Drawing.Color.FromArgb(0x00, 0x69, 0x5C)),
-            FindingCategory.ReceiverInfo => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xE8, 0xEA, 0xF6), System.Drawing.Color.FromArgb(0x28, 0x35, 0x93)),
-            FindingCategory.TechnicalInfo => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xE3, 0xF2, 0xFD), System.Drawing.Color.FromArgb(0x15, 0x65, 0xC0)),
-            FindingCategory.TechnicalError => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xEC, 0xEF, 0xF1), System.Drawing.Color.FromArgb(0x37, 0x47, 0x4F)),
-            FindingCategory.Warning => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xF5, 0xF5, 0xF5), System.Drawing.Color.FromArgb(0x61, 0x61, 0x61)),
+            FindingCategory.Authentication => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xF3, 0xE5, 0xF5), System.Drawing.Color.FromArgb(0x6A, 0x1B, 0x9A)),
+            FindingCategory.Url => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xE0, 0xF2, 0xF1), System.Drawing.Color.FromArgb(0x00, 0x69, 0x5C)),
+            FindingCategory.Impersonation => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xE8, 0xEA, 0xF6), System.Drawing.Color.FromArgb(0x28, 0x35, 0x93)),
+            FindingCategory.Intent => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xE3, 0xF2, 0xFD), System.Drawing.Color.FromArgb(0x15, 0x65, 0xC0)),
+            FindingCategory.Bec => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xEC, 0xEF, 0xF1), System.Drawing.Color.FromArgb(0x37, 0x47, 0x4F)),
+            FindingCategory.Information => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.FromArgb(0xF5, 0xF5, 0xF5), System.Drawing.Color.FromArgb(0x61, 0x61, 0x61)),
             _ => (FindingCategoryClassifier.DisplayLabel(category), System.Drawing.Color.Gainsboro, System.Drawing.Color.Black),
         };
     }
@@ -265,9 +265,9 @@ public static class AnalysisResultPresenter
             yield break;
         }
 
-        // Received rows need both the ReceivedHeader source and a value. Any other timestamp falls
+        // Received rows need both the TrustedReceivedHeader source and a value. Any other timestamp falls
         // to the "日時不明" rows: one row for Date, three for Received, two for unknown.
-        if (timestamp.Source == MailTimestampSource.ReceivedHeader && timestamp.Value is { } received)
+        if (timestamp.Source == MailTimestampSource.TrustedReceivedHeader && timestamp.Value is { } received)
         {
             // Shows the Japan-time conversion first. The raw header value with its zone offset
             // follows in the next row, so the two can be compared.
@@ -288,9 +288,9 @@ public static class AnalysisResultPresenter
     private static string UnavailableReasonText(MailTimestampUnavailableReason reason) => reason switch
     {
         MailTimestampUnavailableReason.NoReceivedHeader => "Receivedヘッダーもありません",
-        MailTimestampUnavailableReason.UntrustedOnlyReceived => "信頼済み受信サーバーが登録されていないため、Receivedヘッダーの日時は使用していません",
-        MailTimestampUnavailableReason.ServerNotTrusted => "最上段のReceivedヘッダーの記録サーバーが、信頼済み受信サーバーとして登録されていません",
-        MailTimestampUnavailableReason.UnparseableFormat => "最上段のReceivedヘッダーから受信日時を読み取れませんでした",
+        MailTimestampUnavailableReason.TrustedHostsNotConfigured => "信頼済み受信サーバーが登録されていないため、Receivedヘッダーの日時は使用していません",
+        MailTimestampUnavailableReason.UntrustedReceivingHost => "最上段のReceivedヘッダーの記録サーバーが、信頼済み受信サーバーとして登録されていません",
+        MailTimestampUnavailableReason.ReceivedHeaderUnparseable => "最上段のReceivedヘッダーから受信日時を読み取れませんでした",
         _ => "受信日時を特定できません",
     };
 

@@ -33,6 +33,6 @@ public static class JapanTime
 
         // Only timestamps taken from Received get the suffix. Other sources are shown without any
         // note.
-        return Format(value, format) + (timestamp.Source == MailTimestampSource.Received ? ReceivedRecordSuffix : "");
+        return Format(value, format) + (timestamp.Source == MailTimestampSource.TrustedReceivedHeader ? ReceivedRecordSuffix : "");
     }
 }

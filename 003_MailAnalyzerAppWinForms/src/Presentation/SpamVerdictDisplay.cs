@@ -25,7 +25,7 @@ public static class SpamVerdictDisplay
     {
         note = "";
         // Only the yellow level can get a spam-verdict note.
-        if (result.AttentionLevel != AttentionLevel.Suspicious)
+        if (result.AttentionLevel != AttentionLevel.Caution)
         {
             return false;
         }

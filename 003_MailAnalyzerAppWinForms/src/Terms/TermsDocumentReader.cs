@@ -62,7 +62,7 @@ public static class TermsDocumentReader
     {
         // This runs after Normalize, whose output uses \n breaks, so each break becomes exactly
         // one \r\n.
-        return TermsDocument.Normalize(text).Replace("\n", "\r\n", StringComparison.Ordinal);
+        return TermsDocument.Normalize(text).Replace("\n", "\r\n");
     }
 
     /// <summary>
@@ -208,7 +208,7 @@ public static class TermsDocumentReader
                     return TermsViewerContent.Fail(TermsViewerContentStatus.TooLarge, $"ファイル「{fileName}」が大きすぎるため、表示できません(上限 {MaxFileBytes / 1024}KB)。");
                 }
 
-                bytes = buffer[..total];
+                bytes = buffer.AsSpan(0, total).ToArray();
             }
 
             // 不正なバイト列をすり抜けさせない。黙って置き換えた文書を読ませない。

@@ -46,9 +46,9 @@ public static class TermsSummary
     public static string? ReasonNotice(TermsConsentReason reason, TermsVersion version)
         => reason switch
         {
-            TermsConsentReason.FirstUse => null,
-            TermsConsentReason.MissingDefinitions => "前回の同意情報を確認できなかったため、改めて同意をお願いします。",
-            TermsConsentReason.Revised => $"利用条件が更新されました(規約バージョン {version})。内容をご確認のうえ、改めて同意をお願いします。",
+            TermsConsentReason.FirstConsent => null,
+            TermsConsentReason.PreviousConsentUnusable => "前回の同意情報を確認できなかったため、改めて同意をお願いします。",
+            TermsConsentReason.MajorVersionChanged => $"利用条件が更新されました(規約バージョン {version})。内容をご確認のうえ、改めて同意をお願いします。",
             _ => null,
         };
 }
