@@ -10,7 +10,7 @@ public static class TermsInfo
     /// 利用条件ファイル本体のハッシュ(小文字16進SHA-256 64桁)。条件ファイルを更新したときは、
     /// あわせて更新すること。
     /// </summary>
-    public const string ExpectedSha256 = "20786a0b3681e15b19c76a11b4f5019661d6683cdeea9c4c5ee1a34ecc8b54c1";
+    public const string ExpectedSha256 = "73fdf6b3d902cc36f81fea367e340b544364f86d6b7c16c4b9cee1fa7616de20";
 
     /// <summary>現在の規約バージョン。</summary>
     public static readonly TermsVersion CurrentVersion = new(1, 0);
