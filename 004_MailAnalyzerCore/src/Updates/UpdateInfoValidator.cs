@@ -28,7 +28,7 @@ public static class UpdateInfoValidator
     /// is valid.
     /// </summary>
     private const int MaxProperties = 32;
-    public const string AllowedHost = "downloads.example";
+    public const string AllowedHost = "mailcheck.example";
 
     /// <summary>
     /// The first char must be alphanumeric, so a name cannot start with '.' or '-'. \z is used
