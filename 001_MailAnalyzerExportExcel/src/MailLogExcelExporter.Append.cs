@@ -135,7 +135,8 @@ public sealed partial class MailLogExcelExporter
         SpreadsheetDocument document;
         try
         {
-            document = SpreadsheetDocument.Open(path, true);
+            // 拒否する場合はブックを一切変えないよう、自動保存せず、書き終えてから保存する。
+            document = SpreadsheetDocument.Open(path, true, new OpenSettings { AutoSave = false });
         }
         catch (IOException ex)
         {
@@ -219,17 +220,15 @@ public sealed partial class MailLogExcelExporter
                 }
             }
 
-            var summaryLastRow = 1 + ComputeRecipientSummary(analysis.SheetData, sharedStrings).Count
-                + toWrite.Sum(i => Math.Max(1, i.Outcome.Result?.MailData.ToAddresses.Count ?? 0));
-            var filters = new[]
-            {
+            (AutoFilterTarget Target, WorksheetPart Part, int LastRow)[] Filters() =>
+            [
                 (MailLogAutoFilter, worksheetPart, lastRow),
-                (RecipientAnalysisAutoFilter, analysis.WorksheetPart, analysisLastRow),
-                (RecipientSummaryAutoFilter, summary.WorksheetPart, summaryLastRow),
-            };
-            foreach (var (target, part, last) in filters)
+                (RecipientAnalysisAutoFilter, analysis.WorksheetPart!, analysisLastRow),
+                (RecipientSummaryAutoFilter, summary.WorksheetPart!, FindLastUsedRecipientSummaryRow(summary.SheetData!)),
+            ];
+            foreach (var (target, part, last) in Filters())
             {
-                if (WorksheetAutoFilter.FindConflict(part!, target, last) is { } conflict)
+                if (WorksheetAutoFilter.FindConflict(part, target, last) is { } conflict)
                 {
                     return new ExcelExportResult(ExcelExportStatus.AutoFilterConflict, 0, conflict);
                 }
@@ -256,15 +255,15 @@ public sealed partial class MailLogExcelExporter
             var duplicateCount = decisions.Count - toWrite.Count;
             try
             {
-                filters[2].Item3 = FindLastUsedRecipientSummaryRow(summary.SheetData!);
-                foreach (var (target, part, last) in filters)
+                foreach (var (target, part, last) in Filters())
                 {
-                    WorksheetAutoFilter.Apply(workbookPart, part!, target, last);
-                    part!.Worksheet.Save();
+                    WorksheetAutoFilter.Apply(workbookPart, part, target, last);
+                    part.Worksheet.Save();
                 }
 
                 stylesPart.Stylesheet.Save();
                 workbookPart.Workbook.Save();
+                document.Save();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

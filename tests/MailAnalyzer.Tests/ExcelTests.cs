@@ -88,7 +88,9 @@ public class ExcelTests
             cell.DataType = CellValues.String;
             cell.CellValue = new CellValue("タイトル");
         }
+        var before = File.ReadAllBytes(path);
         Assert.Equal(ExcelExportStatus.HeaderMismatch, Exporter.AppendBatchResult(path, Batch(mail, "c", 1)).Status);
+        Assert.Equal(before, File.ReadAllBytes(path));
     }
 
     [Fact]
