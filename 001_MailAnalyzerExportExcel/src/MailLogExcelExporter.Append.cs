@@ -133,10 +133,16 @@ public sealed partial class MailLogExcelExporter
         }
 
         SpreadsheetDocument document;
+        var copy = new MemoryStream();
         try
         {
-            // 拒否する場合はブックを一切変えないよう、自動保存せず、書き終えてから保存する。
-            document = SpreadsheetDocument.Open(path, true, new OpenSettings { AutoSave = false });
+            // 拒否する場合はブックを一切変えないよう、メモリ上の写しに書き、成功したときだけファイルへ書き戻す。
+            using (var file = File.Open(path, FileMode.Open, FileAccess.ReadWrite))
+            {
+                file.CopyTo(copy);
+            }
+
+            document = SpreadsheetDocument.Open(copy, true, new OpenSettings { AutoSave = false });
         }
         catch (IOException ex)
         {
@@ -211,29 +217,6 @@ public sealed partial class MailLogExcelExporter
                 return new ExcelExportResult(ExcelExportStatus.NumberLimitReached, 0, "Excelの行数の上限に達するため、追記できません。");
             }
 
-            for (var rowIndex = firstRow; rowIndex <= lastRow; rowIndex++)
-            {
-                if (!IsRowSafeToWrite(sheetData, rowIndex))
-                {
-                    return new ExcelExportResult(ExcelExportStatus.UnexpectedExistingData, 0,
-                        $"シート「{SheetName}」の{rowIndex}行目に想定外のデータがあるため、追記を中止しました。");
-                }
-            }
-
-            (AutoFilterTarget Target, WorksheetPart Part, int LastRow)[] Filters() =>
-            [
-                (MailLogAutoFilter, worksheetPart, lastRow),
-                (RecipientAnalysisAutoFilter, analysis.WorksheetPart!, analysisLastRow),
-                (RecipientSummaryAutoFilter, summary.WorksheetPart!, FindLastUsedRecipientSummaryRow(summary.SheetData!)),
-            ];
-            foreach (var (target, part, last) in Filters())
-            {
-                if (WorksheetAutoFilter.FindConflict(part, target, last) is { } conflict)
-                {
-                    return new ExcelExportResult(ExcelExportStatus.AutoFilterConflict, 0, conflict);
-                }
-            }
-
             var categoryStyleCache = new Dictionary<FindingCategory, uint>();
             var receivedRecordStyleCache = new Dictionary<uint, uint>();
             uint? dateStyleCache = null;
@@ -250,20 +233,34 @@ public sealed partial class MailLogExcelExporter
                 _timestampResolver, receivedRecordStyleCache);
             WriteRecipientSummarySheet(summary.SheetData!, analysis.SheetData, sharedStrings, stylesPart, ref dateStyleCache);
 
+            (AutoFilterTarget Target, WorksheetPart Part, int LastRow)[] filters =
+            [
+                (MailLogAutoFilter, worksheetPart, lastRow),
+                (RecipientAnalysisAutoFilter, analysis.WorksheetPart!, analysisLastRow),
+                (RecipientSummaryAutoFilter, summary.WorksheetPart!, FindLastUsedRecipientSummaryRow(summary.SheetData!)),
+            ];
+            foreach (var (target, part, last) in filters)
+            {
+                if (WorksheetAutoFilter.Apply(workbookPart, part, target, last) is { } conflict)
+                {
+                    return new ExcelExportResult(ExcelExportStatus.AutoFilterConflict, 0, conflict);
+                }
+            }
+
             var newCount = toWrite.Count(i => i.Outcome.Status is MailAnalysisStatus.Success or MailAnalysisStatus.PartialSuccess);
             var failedCount = toWrite.Count - newCount;
             var duplicateCount = decisions.Count - toWrite.Count;
             try
             {
-                foreach (var (target, part, last) in Filters())
+                foreach (var (_, part, _) in filters)
                 {
-                    WorksheetAutoFilter.Apply(workbookPart, part, target, last);
                     part.Worksheet.Save();
                 }
 
                 stylesPart.Stylesheet.Save();
                 workbookPart.Workbook.Save();
-                document.Save();
+                document.Dispose();
+                File.WriteAllBytes(path, copy.ToArray());
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

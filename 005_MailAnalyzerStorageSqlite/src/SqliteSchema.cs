@@ -3,8 +3,8 @@ using Microsoft.Data.Sqlite;
 namespace MailAnalyzer.Storage.Sqlite;
 
 /// <summary>
-/// The tables, columns, keys and indexes the repositories read and write. EnsureLatest creates what
-/// is absent on every open and never drops anything, so it is safe to run repeatedly. Child rows
+/// The tables, columns and keys the repositories read and write. EnsureLatest creates the tables
+/// that are absent on every open and never drops anything, so it is safe to run repeatedly. Child rows
 /// cascade with their mail or analysis, so replacing an analysis removes its scores and findings.
 /// </summary>
 internal static class SqliteSchema
@@ -96,17 +96,6 @@ internal static class SqliteSchema
         ], null),
     ];
 
-    /// <summary>Lookups by feature value (candidate search, duplicate detection) and by owner.</summary>
-    private static readonly string[] Indexes =
-    [
-        "analyzed_mails(message_id)", "analyzed_mails(mail_date_utc)", "analyzed_mails(from_address_normalized)",
-        "analyzed_mails(from_domain)", "analyzed_mails(reply_to_normalized)", "analyzed_mails(reply_to_domain)",
-        "analyzed_mails(return_path_normalized)", "analyzed_mails(return_path_domain)", "analyzed_mails(x_mailer_normalized)",
-        "analyzed_mails(user_agent_normalized)", "analyzed_mails(subject_normalized)", "analyzed_mail_sources(mail_id)",
-        "mail_source_ip_candidates(ip_address_normalized)", "mail_urls(host)", "campaign_memberships(mail_id)",
-        "campaign_decision_history(campaign_id)", "campaign_decision_history(mail_id)",
-    ];
-
     public static void EnsureLatest(SqliteConnection connection)
     {
         using var transaction = connection.BeginTransaction();
@@ -114,30 +103,6 @@ internal static class SqliteSchema
         {
             Execute(connection, transaction,
                 $"CREATE TABLE IF NOT EXISTS {table} ({string.Join(", ", constraints is null ? columns : [.. columns, constraints])});");
-
-            // A table from an older version gets the columns it lacks.
-            var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            using (var command = connection.CreateCommand())
-            {
-                command.Transaction = transaction;
-                command.CommandText = $"PRAGMA table_info({table});";
-                using var reader = command.ExecuteReader();
-                while (reader.Read())
-                {
-                    existing.Add(reader.GetString(1));
-                }
-            }
-
-            foreach (var column in columns.Where(c => !existing.Contains(c.Split(' ')[0])))
-            {
-                Execute(connection, transaction, $"ALTER TABLE {table} ADD COLUMN {column};");
-            }
-        }
-
-        foreach (var index in Indexes)
-        {
-            var name = "ix_" + index.Replace("(", "_").Replace(")", "");
-            Execute(connection, transaction, $"CREATE INDEX IF NOT EXISTS {name} ON {index};");
         }
 
         transaction.Commit();

@@ -91,6 +91,25 @@ public class ExcelTests
         var before = File.ReadAllBytes(path);
         Assert.Equal(ExcelExportStatus.HeaderMismatch, Exporter.AppendBatchResult(path, Batch(mail, "c", 1)).Status);
         Assert.Equal(before, File.ReadAllBytes(path));
+
+        // An older workbook: columns A–W with their filter, no recipient sheets. The refusal adds no sheets to it.
+        var older = Path.Combine(mail.Dir, "older.xlsx");
+        new NewWorkbookFactory().CreateEmptyWorkbook(older, true);
+        using (var document = SpreadsheetDocument.Open(older, true))
+        {
+            var workbook = document.WorkbookPart;
+            foreach (var sheet in workbook.Workbook.Descendants<Sheet>().Where(s => s.Name != "メール受信ログ").ToList())
+            {
+                workbook.DeletePart(sheet.Id);
+                sheet.Remove();
+            }
+            var log = ((WorksheetPart)workbook.GetPartById(workbook.Workbook.Descendants<Sheet>().Single().Id)).Worksheet;
+            log.Descendants<Cell>().Where(c => c.CellReference == "X8" || c.CellReference == "Y8").ToList().ForEach(c => c.Remove());
+            log.GetFirstChild<AutoFilter>().Reference = "A8:W8";
+        }
+        before = File.ReadAllBytes(older);
+        Assert.Equal(ExcelExportStatus.AutoFilterConflict, Exporter.AppendBatchResult(older, Batch(mail, "d", 1)).Status);
+        Assert.Equal(before, File.ReadAllBytes(older));
     }
 
     [Fact]
