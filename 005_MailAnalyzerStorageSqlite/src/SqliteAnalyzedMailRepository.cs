@@ -141,7 +141,7 @@ last_saved_at_utc = $now
             }
             else
             {
-                // Every verdict reaching this branch creates a new record, including Same without
+                // Every verdict reaching this branch creates a new record, including SameMail without
                 // a matched id.
                 identityConflict = true;
                 // This is a fresh random id in the hyphenated 36-character form; mail_id is never

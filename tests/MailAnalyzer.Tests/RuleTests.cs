@@ -54,7 +54,8 @@ public class RuleTests
         using var mail = new TestMail();
         var attachment = System.Text.Encoding.UTF8.GetBytes("請求書の控え\n");
         string Write(string name, string bodyEncoding, string body) =>
-            WriteMultipart(mail.Write(name, TestMail.Headers()), bodyEncoding, body, Convert.ToBase64String(attachment));
+            WriteMultipart(mail.Write(name, TestMail.Headers()), bodyEncoding, body, "Content-Type: text/plain; name=\"memo.txt\"\r\n"
+                + "Content-Disposition: attachment; filename=\"memo.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(attachment));
 
         var plain = Service.Analyze(Write("a.eml", "8bit", "本文です")).Result.MailData;
         var encoded = Service.Analyze(Write("b.eml", "base64", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("本文です")))).Result.MailData;
@@ -67,16 +68,23 @@ public class RuleTests
         Assert.Null(plain.ContentFingerprint.Body.HtmlHash);
         Assert.Equal(plain.ContentFingerprint, encoded.ContentFingerprint);
         Assert.NotEqual(plain.RawFileSha256, encoded.RawFileSha256);
+
+        // A forwarded mail (message/rfc822) is an attachment hashed as written.
+        string Forward(string name, string subject) => WriteMultipart(mail.Write(name, TestMail.Headers()), "8bit", "転送します",
+            "Content-Type: message/rfc822\r\nContent-Disposition: attachment\r\n\r\n" + TestMail.Headers(subject: subject).Replace("\n", "\r\n") + "\r\n本文");
+        var invoice = Service.Analyze(Forward("f1.eml", "請求書")).Result.MailData;
+        Assert.NotNull(Assert.Single(invoice.Attachments).Sha256);
+        Assert.Equal(1, invoice.ContentFingerprint.Attachments.Count);
+        Assert.NotEqual(invoice.ContentFingerprint, Service.Analyze(Forward("f2.eml", "見積書")).Result.MailData.ContentFingerprint);
     }
 
-    private static string WriteMultipart(string path, string bodyEncoding, string body, string attachmentBase64)
+    private static string WriteMultipart(string path, string bodyEncoding, string body, string attachmentPart)
     {
         var raw = File.ReadAllText(path);
         var headers = raw.Substring(0, raw.IndexOf("MIME-Version", StringComparison.Ordinal));
         File.WriteAllText(path, headers + "MIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n"
             + "--b1\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: " + bodyEncoding + "\r\n\r\n" + body + "\r\n"
-            + "--b1\r\nContent-Type: text/plain; name=\"memo.txt\"\r\nContent-Disposition: attachment; filename=\"memo.txt\"\r\n"
-            + "Content-Transfer-Encoding: base64\r\n\r\n" + attachmentBase64 + "\r\n--b1--\r\n");
+            + "--b1\r\n" + attachmentPart + "\r\n--b1--\r\n");
         return path;
     }
 }

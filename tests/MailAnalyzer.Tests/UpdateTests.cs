@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -88,6 +89,11 @@ public sealed class UpdateTests : IDisposable
         _listener.Stop();
         Assert.Equal(UpdateFetchFailure.NetworkError,
             (await new HttpUpdateInfoSource(new Uri(_root + "newer.json")).FetchAsync(CancellationToken.None)).Failure);
+
+        // The tests' App.config sets an address that is no absolute http(s) URL: it ends like an unreachable server.
+        Assert.Equal("contoso.example/update/update-info.json", ConfigurationManager.AppSettings[HttpUpdateInfoSource.UrlSettingName]);
+        var badSetting = new UpdateChecker(HttpUpdateInfoSource.FromAppSettings(), new UpdateCache(Path.Combine(_dir.Dir, "bad", UpdateCache.FileName)));
+        Assert.Equal(UpdateInfoOrigin.None, (await badSetting.CheckAsync(CancellationToken.None)).Origin);
     }
 
     [Fact]

@@ -65,7 +65,7 @@ public class WindowTests
         Assert.Equal("過去メール候補 (1)", CampaignCandidatePresenter.TabTitle(search));
         var details = CampaignCandidatePresenter.Details(true, history, search, relation);
         Assert.Contains("2026/12/14 08:00", details);
-        Assert.Contains("Reply-To = pay@collect.example", details);
+        Assert.Contains("Reply-Toアドレス一致 = pay@collect.example", details);
         Assert.Contains("関連度: 高", details);
 
         Assert.Equal("過去メール候補", CampaignCandidatePresenter.TabTitle(null));

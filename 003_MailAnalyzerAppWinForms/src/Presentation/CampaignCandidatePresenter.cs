@@ -15,8 +15,8 @@ public static class CampaignCandidatePresenter
 
     /// <summary>検索が完了し候補があるときだけ件数を添える。</summary>
     public static string TabTitle(CampaignCandidateSearchResult? candidate) =>
-        candidate is { Status: CampaignCandidateSearchStatus.Completed, Candidates.Count: > 0 }
-            ? $"{BaseTitle} ({candidate.Candidates.Count})"
+        candidate is { Status: CampaignCandidateSearchStatus.Completed, QualifiedCandidateCount: > 0 }
+            ? $"{BaseTitle} ({candidate.QualifiedCandidateCount})"
             : BaseTitle;
 
     /// <param name="historyEnabled">解析履歴DBと候補検索の両方が使えるか。</param>
@@ -58,7 +58,7 @@ public static class CampaignCandidatePresenter
         }
         else
         {
-            text.Append($"共通する特徴を持つ過去のメール: {candidate.Candidates.Count}件\r\n");
+            text.Append($"共通する特徴を持つ過去のメール: {candidate.QualifiedCandidateCount}件\r\n");
         }
 
         if (candidate.ExcludedSameMailCount > 0)
@@ -71,7 +71,7 @@ public static class CampaignCandidatePresenter
             text.Append("\r\n■ ").Append(JapanTime.Format(c.MailDate)).Append("  ").Append(c.FromAddress ?? "(差出人不明)")
                 .Append("\r\n   件名: ").Append(c.Subject ?? "(件名なし)")
                 .Append("\r\n   共通する特徴: ")
-                .Append(string.Join(" / ", c.Evidence.Select(e => EvidenceLabel(e.Type) + " = " + (e.CandidateValue ?? e.ComparisonKey))));
+                .Append(string.Join(" / ", c.Evidence.Select(e => CampaignEvidenceLabels.DisplayLabel(e.Type) + " = " + (e.CandidateValue ?? e.ComparisonKey))));
 
             var evaluation = relation?.Find(c.CandidateMailId);
             if (evaluation?.Result is { } result)
@@ -101,24 +101,5 @@ public static class CampaignCandidatePresenter
         RelationLevel.Medium => "中",
         RelationLevel.Low => "低",
         _ => "根拠不足",
-    };
-
-    private static string EvidenceLabel(CampaignEvidenceType type) => type switch
-    {
-        CampaignEvidenceType.FromAddress => "差出人",
-        CampaignEvidenceType.FromDomain => "差出人ドメイン",
-        CampaignEvidenceType.ReplyToAddress => "Reply-To",
-        CampaignEvidenceType.ReplyToDomain => "Reply-Toドメイン",
-        CampaignEvidenceType.ReturnPathAddress => "Return-Path",
-        CampaignEvidenceType.ReturnPathDomain => "Return-Pathドメイン",
-        CampaignEvidenceType.ObservedSourceIpCandidate => "送信元IP",
-        CampaignEvidenceType.XMailer => "X-Mailer",
-        CampaignEvidenceType.UserAgent => "User-Agent",
-        CampaignEvidenceType.UrlHost => "URLのホスト",
-        CampaignEvidenceType.SubjectNormalized => "件名",
-        CampaignEvidenceType.Target => "対象",
-        CampaignEvidenceType.PrimaryClassification => "主分類",
-        CampaignEvidenceType.CommonFinding => "共通の確認ポイント",
-        _ => type.ToString(),
     };
 }

@@ -9,7 +9,7 @@ public static class TermsSummary
 {
     /// <summary>
     /// BuildBody prefixes each item with "・" and separates items with a blank line, then adds
-    /// Footer after one more blank line. ReasonNotice returns null for FirstUse and for unknown
+    /// Footer after one more blank line. ReasonNotice returns null for FirstConsent and for unknown
     /// reasons, and null means no notice is shown.
     /// </summary>
     public const string Heading = "ご利用の前にご確認ください";

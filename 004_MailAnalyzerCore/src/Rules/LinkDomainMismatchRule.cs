@@ -8,7 +8,7 @@ namespace MailAnalyzer.Core.Rules;
 /// 本文内のURLから抽出したドメインが、送信者(From)のドメインと
 /// 一致せず、かつサブドメイン関係にもない場合に検出するルール。
 /// メール配信サービス・CDN・短縮URL等の正規サービスでも起きうるため、
-/// Info(参考)で通知するのみとし、Warning/Critical の断定には用いない。
+/// Info(参考)で通知するのみとし、Warning/HighWarning の断定には用いない。
 /// </summary>
 public sealed class LinkDomainMismatchRule : IAnalysisRule
 {

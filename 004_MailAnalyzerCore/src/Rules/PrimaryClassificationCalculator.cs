@@ -40,15 +40,14 @@ public static class PrimaryClassificationCalculator
             return PrimaryClassification.AccountCompromiseSuspected;
         }
 
-        // Every non-Info finding counts here except the Caution spam verdict. This includes the
-        // Info spam-verdict finding.
+        // Every non-Info finding counts here except the Caution spam verdict.
         bool hasAttentionFindings = findings.Any(f => f.Severity != FindingSeverity.Info && !ServerSpamVerdictRule.IsFloorOnlyFinding(f));
         if (hasAttentionFindings)
         {
             return PrimaryClassification.OtherSuspiciousMailSuspected;
         }
 
-        // ServerSpamJudged is reached only when the Caution spam verdict is the sole non-Normal
+        // ServerSpamJudged is reached only when the Caution spam verdict is the sole non-Info
         // finding.
         bool hasFloorFindings = findings.Any(ServerSpamVerdictRule.IsFloorOnlyFinding);
         return hasFloorFindings ? PrimaryClassification.ServerSpamJudged : PrimaryClassification.NoNotableFindings;

@@ -50,7 +50,7 @@ public static class RecommendedActionCalculator
             return "メールへの返信ではなく、既知の電話番号など別経路で本人へ直接確認してください。";
         }
 
-        // Fallback for every other level above Normal.
+        // Fallback for every other level above None.
         return "内容に違和感がある場合は、メールに記載の連絡先ではなく、既知の連絡手段でご確認ください。";
     }
 }

@@ -37,7 +37,7 @@ public static class MailIdentityMatcher
         }
 
         // `is null` binds tighter than `!=`, so this is true only when exactly one side has a
-        // Message-ID. When both lack one, the code falls through to the transport-key path.
+        // Message-ID. When both lack one, Date and To become required below.
         if (existing.MessageId is null != (incoming.MessageId is null))
         {
             // Message-ID が片方にだけある場合は別メールとして扱う。
@@ -121,7 +121,7 @@ public static class MailIdentityMatcher
             return new MailIdentityComparison(MailIdentityVerdict.Undecidable, null, sameGaps);
         }
 
-        // With a Message-ID, a full match returns reasons [MessageIdAndKeysMatched,
+        // With a Message-ID, a full match returns reasons [MessageIdMatchedWithEvidence,
         // ImportantHeadersMatched, ContentMatched].
         sameReasons.Add(MailIdentityReason.ImportantHeadersMatched);
         sameReasons.Add(MailIdentityReason.ContentMatched);

@@ -6,14 +6,14 @@ using MimeKit;
 namespace MailAnalyzer.Readers.Eml;
 
 /// <summary>Fingerprint: the mail's content fingerprint, null when it could not be computed. PartSha256: each
-/// hashed part's SHA-256 over its decoded content (lower-case hex).</summary>
+/// hashed part's SHA-256 over its decoded content, or over the written message of a message part (lower-case hex).</summary>
 internal sealed record EmlContentFingerprintResult(
     ContentFingerprint? Fingerprint,
     IReadOnlyDictionary<MimeEntity, string> PartSha256);
 
 /// <summary>
-/// 本文・添付のデコード後の内容から ContentFingerprint を求める。転送エンコーディングが違っても
-/// 内容が同じなら同じハッシュになる。MailParsingLimits の上限を超えた部分は算出しない
+/// 本文・添付のデコード後の内容(転送されたメールの部品はそのメールを書き出した内容)から ContentFingerprint を求める。
+/// 転送エンコーディングが違っても内容が同じなら同じハッシュになる。MailParsingLimits の上限を超えた部分は算出しない
 /// (その面は null、部品数の上限や MIME 深さの上限に達した場合は全体が null)。
 /// </summary>
 internal static class EmlContentFingerprint
@@ -29,7 +29,7 @@ internal static class EmlContentFingerprint
         }
 
         var limit = maxPartBytes ?? MailParsingLimits.MaxFingerprintPartBytes;
-        var parts = message.BodyParts.OfType<MimePart>().ToList();
+        var parts = message.BodyParts.Where(p => p is MimePart or MessagePart).ToList();
         if (parts.Count > MailParsingLimits.MaxFingerprintParts)
         {
             return new EmlContentFingerprintResult(null, partSha256);
@@ -68,9 +68,9 @@ internal static class EmlContentFingerprint
     }
 
     /// <summary>Null when the part has no content or its decoded size exceeds the limit.</summary>
-    private static string? HashContent(MimePart part, long limit)
+    private static string? HashContent(MimeEntity part, long limit)
     {
-        if (part.Content is null)
+        if (part is MimePart { Content: null } or MessagePart { Message: null })
         {
             return null;
         }
@@ -79,7 +79,14 @@ internal static class EmlContentFingerprint
         using var sha = SHA256.Create();
         using (var hashing = new CryptoStream(counter, sha, CryptoStreamMode.Write))
         {
-            part.Content.DecodeTo(hashing);
+            if (part is MessagePart messagePart)
+            {
+                messagePart.Message.WriteTo(hashing);
+            }
+            else
+            {
+                ((MimePart)part).Content.DecodeTo(hashing);
+            }
         }
 
         return counter.BytesWritten > limit ? null : ToHex(sha.Hash);
