@@ -288,17 +288,6 @@ public sealed partial class MailLogExcelExporter
         return message;
     }
 
-    private static bool IsRowSafeToWrite(SheetData sheetData, int rowIndex)
-    {
-        var row = sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex?.Value == (uint)rowIndex);
-        if (row is null)
-        {
-            return true;
-        }
-
-        return !IsRowUsed(row);
-    }
-
     private static bool IsRowUsed(Row row)
     {
         foreach (var cell in row.Elements<Cell>())
