@@ -99,8 +99,10 @@ public sealed partial class MailLogExcelExporter
             InsertCellInOrder(row, cell);
         }
 
-        // A formula left on a reused cell is dropped so that only the written value remains.
+        // A formula or inline string left on a reused cell is dropped so that only the written
+        // value remains.
         cell.CellFormula = null;
+        cell.InlineString = null;
         cell.DataType = dataType;
         cell.CellValue = new CellValue(value);
     }
@@ -112,6 +114,7 @@ public sealed partial class MailLogExcelExporter
         // content.
         if (cell is null) return;
         cell.CellFormula = null;
+        cell.InlineString = null;
         cell.CellValue = null;
         cell.DataType = null;
     }

@@ -203,9 +203,9 @@ public sealed partial class MailLogExcelExporter
             }
         }
 
-        // A column whose Min already equals the index keeps its width, and no second entry is
-        // added.
-        if (columns.Elements<Column>().Any(c => c.Min != null && c.Min.Value == columnIndex))
+        // A column entry whose Min..Max span already covers the index keeps its width, and no
+        // second, overlapping entry is added.
+        if (columns.Elements<Column>().Any(c => c.Min != null && c.Max != null && c.Min.Value <= columnIndex && c.Max.Value >= columnIndex))
         {
             return;
         }

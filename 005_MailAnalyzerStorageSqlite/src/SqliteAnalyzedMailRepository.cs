@@ -531,11 +531,11 @@ ORDER BY m.first_saved_at_utc, m.mail_id;
             SqliteValues.Add(command, "$mid3", SqliteValues.Db(rawMessageId ?? messageId));
             if (incoming.DateUtcSeconds is { } seconds)
             {
-                // DateUtcSeconds is taken as whole seconds from DateTime's zero tick. The window
+                // DateUtcSeconds is taken as whole seconds since the Unix epoch. The window
                 // is [from, from + 1s), for example …T10:15:30 up to …T10:15:31. The comparison is
                 // on text, so it holds only while mail_date_utc starts with this same
                 // yyyy-MM-ddTHH:mm:ss form; any longer suffix sorts after from and before to.
-                var from = new DateTime(seconds * TimeSpan.TicksPerSecond, DateTimeKind.Utc);
+                var from = DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime;
                 SqliteValues.Add(command, "$from", from.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture));
                 SqliteValues.Add(command, "$to", from.AddSeconds(1).ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture));
             }

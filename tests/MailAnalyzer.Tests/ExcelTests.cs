@@ -71,9 +71,19 @@ public class ExcelTests
         Assert.Equal(2, again.DuplicateSkippedCount);
         Assert.Equal(0, again.NewCount);
 
+        // A width that Excel keeps for columns T–AD, X among them, stays the only entry for X.
+        using (var document = SpreadsheetDocument.Open(path, true))
+        {
+            var column = document.WorkbookPart.WorksheetParts.SelectMany(p => p.Worksheet.Descendants<Column>()).Single(c => c.Min == 24u);
+            (column.Min, column.Max) = (20u, 30u);
+        }
         var next = Exporter.AppendBatchResult(path, Batch(mail, "b", 1));
         Assert.Equal(1, next.NewCount);
         Assert.Equal(new[] { "1", "2", "3" }, Read(path)["メール受信ログ"].Skip(1).Select(r => r["A"]));
+        using (var document = SpreadsheetDocument.Open(path, false))
+        {
+            Assert.Single(document.WorkbookPart.WorksheetParts.SelectMany(p => p.Worksheet.Descendants<Column>()), c => c.Min <= 24u && c.Max >= 24u);
+        }
 
         Assert.Equal(ExcelExportStatus.FileNotFound, Exporter.AppendBatchResult(Path.Combine(mail.Dir, "none.xlsx"), first).Status);
         Assert.Equal(ExcelExportStatus.NoDataToExport, Exporter.AppendBatchResult(path,

@@ -117,6 +117,22 @@ public class HistoryTests
     }
 
     [Fact]
+    public void A_receiving_server_address_inside_a_sender_address_is_not_a_shared_source()
+    {
+        using var mail = new TestMail();
+        var (db, repo) = Open(mail);
+        var recorder = new AnalysisHistoryRecorder(repo);
+        string Save(string name, string ip) => recorder.Record(TestMail.Service().Analyze(mail.Write(name + ".eml",
+            TestMail.Headers(from: $"{name} <info@{name}.example>", subject: name, messageId: $"<{name}@x.example>",
+                extra: $"Received: from {name}.example ([{ip}]) by mx.corp.example ([192.0.2.1])")))).SaveResult.MailId;
+        Save("a", "192.0.2.10");
+        var b = Save("b", "192.0.2.11");
+
+        var search = new CampaignCandidateFinder(repo, new SqliteCampaignCandidateRepository(db), null, repo).Search(b);
+        Assert.DoesNotContain(search.Candidates, c => c.Evidence.Any(e => e.Type == CampaignEvidenceType.ObservedSourceIpCandidate));
+    }
+
+    [Fact]
     public void Shared_asset_links_alone_give_only_the_shared_asset_level()
     {
         using var mail = new TestMail();

@@ -78,6 +78,21 @@ public class RuleTests
         Assert.NotEqual(invoice.ContentFingerprint, Service.Analyze(Forward("f2.eml", "見積書")).Result.MailData.ContentFingerprint);
     }
 
+    [Fact]
+    public void Received_addresses_and_a_signature_block_are_read_from_ordinary_mail()
+    {
+        using var mail = new TestMail();
+        // A tagged IPv6 literal and a compressed address that begins with "::" keep their colons.
+        var received = Analyze(mail, "Sender <sender@mail.example>", "本文",
+            "Received: from a.example ([IPv6:2001:db8::5]) by mx.corp.example\nReceived: from localhost (::1) by a.example");
+        Assert.Equal(new[] { "2001:db8::5", "::1" }, received.MailData.SourceIpCandidates.Select(c => c.IpAddress));
+
+        // The body ends with a newline: the block below the blank line is still the signature.
+        var signed = Analyze(mail, "Sender <sender@mail.example>", "資料をお送りします。\n\n例株式会社 営業部\nTEL 03-1234-5678\nLINE: sales-example");
+        Assert.Contains(signed.Findings, f => f.RuleId == MessagingAppRedirectRule.SignatureOnlyId);
+        Assert.DoesNotContain(signed.Findings, f => f.RuleId == MessagingAppRedirectRule.Id);
+    }
+
     private static string WriteMultipart(string path, string bodyEncoding, string body, string attachmentPart)
     {
         var raw = File.ReadAllText(path);

@@ -96,9 +96,19 @@ public static class ObservedSourceIpComparability
             return false;
         }
 
-        // Only the first occurrence is located, and an address absent from the excerpt is never
-        // comparable.
-        var position = sourceHeaderExcerpt.IndexOf(ipAddress.Trim(), StringComparison.OrdinalIgnoreCase);
+        // Only the first occurrence that stands alone is located: one with a hex digit, dot or
+        // colon beside it (other than the colon of an "IPv6:" tag) is part of a longer address.
+        // An address absent from the excerpt is never comparable.
+        var address = ipAddress.Trim();
+        var position = sourceHeaderExcerpt.IndexOf(address, StringComparison.OrdinalIgnoreCase);
+        while (position >= 0
+            && (IsAddressChar(sourceHeaderExcerpt, position + address.Length)
+                || (IsAddressChar(sourceHeaderExcerpt, position - 1)
+                    && !sourceHeaderExcerpt.Substring(0, position).EndsWith("IPv6:", StringComparison.OrdinalIgnoreCase))))
+        {
+            position = sourceHeaderExcerpt.IndexOf(address, position + 1, StringComparison.OrdinalIgnoreCase);
+        }
+
         if (position < 0)
         {
             return false;
@@ -115,4 +125,7 @@ public static class ObservedSourceIpComparability
             return false;
         }
     }
+
+    private static bool IsAddressChar(string text, int index)
+        => index >= 0 && index < text.Length && (Uri.IsHexDigit(text[index]) || text[index] is '.' or ':');
 }

@@ -82,16 +82,16 @@ public sealed record MailIdentityFacts
         // gives "a@x; b@y".
         var toPart = string.Join("; ", to.Select(a => a?.Trim() ?? "").Where(a => a.Length > 0));
 
-        // DateUtcSeconds uses integer division, so the offset is normalized and any fraction of a
-        // second is truncated. The fallback key gets the unnormalized date, from, subject and
-        // address list rather than the trimmed or folded properties. MessageId and
+        // DateUtcSeconds counts whole seconds since the Unix epoch, so the offset is normalized
+        // and any fraction of a second is dropped. The fallback key gets the unnormalized date,
+        // from, subject and address list rather than the trimmed or folded properties. MessageId and
         // ReceivedHeadersHash never enter IdentityKey. When a raw digest is given, the key is
         // "raw:" plus its trimmed lowercase form and no header affects it.
         return new MailIdentityFacts
         {
             RawFileSha256 = NullIfBlank(rawFileSha256)?.ToLowerInvariant(),
             MessageId = mid,
-            DateUtcSeconds = dateHeader?.UtcTicks / TimeSpan.TicksPerSecond,
+            DateUtcSeconds = dateHeader?.ToUnixTimeSeconds(),
             From = NullIfBlank(from)?.ToLowerInvariant(),
             Subject = NullIfBlank(subject),
             To = toPart.Length == 0 ? null : toPart,

@@ -47,9 +47,14 @@ public static class ReceivedHeaderIpExtractor
             {
                 foreach (Match match in TokenPattern.Matches(header))
                 {
-                    // Dots or colons at either end, such as sentence punctuation or a trailing
-                    // colon, are stripped before the shape check.
-                    var token = match.Value.Trim('.', ':');
+                    // Dots at either end, such as sentence punctuation, and the "IPv6:" tag of an
+                    // address literal are stripped before the shape check. A single colon at
+                    // either end, such as a trailing colon, is stripped too, but not the double
+                    // colon that begins or ends a compressed IPv6 address such as "::1".
+                    var token = match.Value.Trim('.');
+                    if (token.StartsWith("IPv6:", StringComparison.OrdinalIgnoreCase)) token = token[5..];
+                    if (!token.StartsWith("::", StringComparison.Ordinal)) token = token.TrimStart(':');
+                    if (!token.EndsWith("::", StringComparison.Ordinal)) token = token.TrimEnd(':');
                     if (token.Length == 0 || !LooksLikeIpAddressShape(token))
                     {
                         continue;

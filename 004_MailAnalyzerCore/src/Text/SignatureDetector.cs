@@ -109,11 +109,17 @@ public static class SignatureDetector
 
     private static int FindTrailingBlankLineIndex(string[] lines)
     {
-        // Only the last 20 lines are checked. A body ending in a newline has an empty last
-        // element, which is returned here and leaves an empty candidate block, so no Medium split
-        // follows.
+        // Only the last 20 lines are checked. Blank lines at the very end, such as the empty
+        // last element of a body ending in a newline, are skipped, so the blank line found is the
+        // one above the last block of text.
         var start = Math.Max(0, lines.Length - MaxTrailingScanLines);
-        for (var i = lines.Length - 1; i >= start; i--)
+        var end = lines.Length - 1;
+        while (end >= start && string.IsNullOrWhiteSpace(lines[end].TrimEnd('\r')))
+        {
+            end--;
+        }
+
+        for (var i = end; i >= start; i--)
         {
             if (string.IsNullOrWhiteSpace(lines[i].TrimEnd('\r')))
             {
