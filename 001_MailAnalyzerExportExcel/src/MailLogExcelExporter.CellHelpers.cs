@@ -162,7 +162,7 @@ public sealed partial class MailLogExcelExporter
         stylesheet.CellFormats ??= new CellFormats(new CellFormat());
         var cellFormats = stylesheet.CellFormats.Elements<CellFormat>().ToList();
         // If the base index is outside the list, a blank format is used instead of a copy.
-        var candidate = (uint)baseStyleIndex < cellFormats.Count
+        var candidate = baseStyleIndex < cellFormats.Count
             ? (CellFormat)cellFormats[(int)baseStyleIndex].CloneNode(true)
             : new CellFormat();
         candidate.NumberFormatId = numberFormatId;

@@ -1,11 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
-using MailAnalyzer.Core;
-
 namespace MailAnalyzer.Export.Excel;
 
 public sealed partial class MailLogExcelExporter

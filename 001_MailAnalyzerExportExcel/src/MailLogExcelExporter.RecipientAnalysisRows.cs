@@ -1,12 +1,7 @@
-using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using MailAnalyzer.Core.Models;
 using MailAnalyzer.Core.MailTime;
-using Color = DocumentFormat.OpenXml.Spreadsheet.Color;
-using Font = DocumentFormat.OpenXml.Spreadsheet.Font;
-using Fonts = DocumentFormat.OpenXml.Spreadsheet.Fonts;
-using FontSize = DocumentFormat.OpenXml.Spreadsheet.FontSize;
 
 namespace MailAnalyzer.Export.Excel;
 
@@ -25,9 +20,9 @@ public sealed partial class MailLogExcelExporter
         Dictionary<uint, uint> receivedRecordStyleCache)
     {
         // The wrap style is created at most once and shared by every row.
-        uint? wrapStyleIndex = null;
-        uint? dateTimeStyleIndex = null;
-        var dateTimeStyle = GetOrCreateDateTimeStyleIndex(stylesPart, ref dateTimeStyleIndex);
+        uint? wrapStyleCache = null;
+        uint? dateTimeStyleCache = null;
+        var dateTimeStyleIndex = GetOrCreateDateTimeStyleIndex(stylesPart, ref dateTimeStyleCache);
 
         foreach (var (item, reason) in itemDecisions)
         {
@@ -54,10 +49,10 @@ public sealed partial class MailLogExcelExporter
                 : null;
             var findingSummary = SummarizeFindings(findings);
             uint? rowSubjectStyleIndex = !string.IsNullOrEmpty(mailData?.Subject)
-                ? GetOrCreateWrapTextStyleIndex(stylesPart, ref wrapStyleIndex)
+                ? GetOrCreateWrapTextStyleIndex(stylesPart, ref wrapStyleCache)
                 : null;
             uint? findingStyleIndex = !string.IsNullOrEmpty(findingSummary)
-                ? GetOrCreateWrapTextStyleIndex(stylesPart, ref wrapStyleIndex)
+                ? GetOrCreateWrapTextStyleIndex(stylesPart, ref wrapStyleCache)
                 : null;
 
             // Mail with no To addresses still gets one row, with the recipient columns cleared.
@@ -66,7 +61,7 @@ public sealed partial class MailLogExcelExporter
             {
                 var row = GetOrCreateRow(sheetData, nextRow);
                 SetTextOrClear(row, $"A{nextRow}", mailData?.MessageId);
-                SetDateOrClear(row, $"B{nextRow}", excelTimestamp.JapanTime, dateTimeStyle);
+                SetDateOrClear(row, $"B{nextRow}", excelTimestamp.JapanTime, dateTimeStyleIndex);
                 // Time taken from a received record gets an extra style so operators can tell it
                 // apart.
                 if (excelTimestamp.FromReceivedRecord)

@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -114,8 +112,7 @@ public sealed partial class MailLogExcelExporter
             // result does not depend on row order in the file.
             if (rowInt <= highest) continue;
 
-            bool hasContent = IsRecipientAnalysisRowUsed(row);
-            if (hasContent)
+            if (IsRecipientAnalysisRowUsed(row))
             {
                 highest = rowInt;
             }

@@ -6,7 +6,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Column = DocumentFormat.OpenXml.Spreadsheet.Column;
 using Columns = DocumentFormat.OpenXml.Spreadsheet.Columns;
-using Workbook = DocumentFormat.OpenXml.Spreadsheet.Workbook;
 using Worksheet = DocumentFormat.OpenXml.Spreadsheet.Worksheet;
 
 namespace MailAnalyzer.Export.Excel;
@@ -206,19 +205,19 @@ public sealed partial class MailLogExcelExporter
             string? attentionText = GetCellText(FindCell("H"), sharedStrings);
             // Matches the exact display text. A row counts toward at most one level, and a row
             // with any other text counts only in Total.
-            int cScore = existing.Caution + (attentionText == MapAttentionLevelDisplay(AttentionLevel.Caution) ? 1 : 0);
-            int dScore = existing.Warning + (attentionText == MapAttentionLevelDisplay(AttentionLevel.Warning) ? 1 : 0);
-            int eScore = existing.HighWarning + (attentionText == MapAttentionLevelDisplay(AttentionLevel.HighWarning) ? 1 : 0);
+            int caution = existing.Caution + (attentionText == MapAttentionLevelDisplay(AttentionLevel.Caution) ? 1 : 0);
+            int warning = existing.Warning + (attentionText == MapAttentionLevelDisplay(AttentionLevel.Warning) ? 1 : 0);
+            int highWarning = existing.HighWarning + (attentionText == MapAttentionLevelDisplay(AttentionLevel.HighWarning) ? 1 : 0);
             string? categoryText = GetCellText(FindCell("K"), sharedStrings);
             // Splits on ", " exactly. A row can count toward several categories, but a label
             // repeated within one row counts once.
             string[] labelParts = string.IsNullOrEmpty(categoryText)
                 ? []
                 : categoryText.Split(", ", StringSplitOptions.RemoveEmptyEntries);
-            int fScore = existing.Impersonation + (labelParts.Contains(impersonationLabel) ? 1 : 0);
-            int gScore = existing.Authentication + (labelParts.Contains(authenticationLabel) ? 1 : 0);
-            int hScore = existing.Bec + (labelParts.Contains(becLabel) ? 1 : 0);
-            int iScore = existing.Url + (labelParts.Contains(urlLabel) ? 1 : 0);
+            int impersonation = existing.Impersonation + (labelParts.Contains(impersonationLabel) ? 1 : 0);
+            int authentication = existing.Authentication + (labelParts.Contains(authenticationLabel) ? 1 : 0);
+            int bec = existing.Bec + (labelParts.Contains(becLabel) ? 1 : 0);
+            int url = existing.Url + (labelParts.Contains(urlLabel) ? 1 : 0);
             double? lastReceivedOaDate = existing.LastReceivedOaDate;
             // Reads the raw cell value as an OLE Automation serial. If the value is missing or
             // unparseable, the previous latest time is kept.
@@ -235,13 +234,13 @@ public sealed partial class MailLogExcelExporter
             aggregates[key] = new RecipientSummaryAggregate(
                 key,
                 total,
-                cScore,
-                dScore,
-                eScore,
-                fScore,
-                gScore,
-                hScore,
-                iScore,
+                caution,
+                warning,
+                highWarning,
+                impersonation,
+                authentication,
+                bec,
+                url,
                 lastReceivedOaDate);
         }
 

@@ -1,9 +1,3 @@
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
-using DocumentFormat.OpenXml.Validation;
-using MailAnalyzer.Core.Models;
-
 namespace MailAnalyzer.Export.Excel;
 
 public sealed partial class MailLogExcelExporter

@@ -1,4 +1,3 @@
-using System.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using MailAnalyzer.Core.Models;

@@ -209,14 +209,14 @@ public sealed partial class MailLogExcelExporter
 
         // 受信記録由来でなく、Date ヘッダーが日本時間以外のオフセットを持つ場合は、
         // その壁時計時刻(秒)を副次キーとして持つ。
-        var receivedHeaderTimeSeconds = !ts.FromReceivedRecord && mailData.Date is { } dateMeta
-            && dateMeta.Offset != JapanOffset
-                ? ToExcelSeconds(dateMeta.DateTime)
+        var senderClockSeconds = !ts.FromReceivedRecord && mailData.Date is { } dateHeader
+            && dateHeader.Offset != JapanOffset
+                ? ToExcelSeconds(dateHeader.DateTime)
                 : (long?)null;
 
         return new NoMessageIdKey(
             ToExcelSeconds(timeJapan.DateTime),
-            receivedHeaderTimeSeconds,
+            senderClockSeconds,
             fromAddress.ToLowerInvariant(),
             subject,
             toAddress);

@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Reflection;
-using System.Xml.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
