@@ -1,4 +1,3 @@
-using System.IO;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using MailAnalyzer.Core;
@@ -24,7 +23,7 @@ namespace MailAnalyzer.Readers.Eml
         // MIME構造解析の上限: 深すぎるMIME構造の解析コストを抑える.
         private static readonly ParserOptions ReaderParserOptions = CreateParserOptions();
 
-        private static ParserOptions CreateParserOptions() => new ParserOptions { MaxMimeDepth = 100 };
+        private static ParserOptions CreateParserOptions() => new ParserOptions { MaxMimeDepth = MailParsingLimits.MaxMimeDepth };
 
         public CommonMailData Read(string filePath)
         {
@@ -38,9 +37,9 @@ namespace MailAnalyzer.Readers.Eml
             }
 
             // 上限+1バイトまで読み込んで厳密に判定する(全体読み込みは行わない).
-            var (readOutcome, readBytes, readError) = ReadBoundedFile(filePath, 26214400L);
-            // The limit is 26214400 bytes, which is 25 × 1024 × 1024 and matches the 25MB in the
-            // message. A file of exactly that size is accepted, and one byte more is rejected.
+            var (readOutcome, readBytes, readError) = ReadBoundedFile(filePath, MailParsingLimits.MaxFileSizeBytes);
+            // The limit is 25 × 1024 × 1024 bytes, the 25MB in the message. A file of exactly that
+            // size is accepted, and one byte more is rejected.
             if (readOutcome == BoundedReadOutcome.TooLarge)
             {
                 warnings.Add(new ParseWarning("FileTooLarge", "ファイルサイズが上限(25MB)を超えているため、詳細解析をスキップしました。", ParseWarningSeverity.Error));
@@ -80,11 +79,11 @@ namespace MailAnalyzer.Readers.Eml
             }
 
             // MaxMimeDepth上限に達したことを記録する. ComputeMaxMimeDepthが歩く深さが上限に達した場合を「達した」と扱う(単純な近似).
-            if (ComputeMaxMimeDepth(message.Body) >= 100)
+            if (ComputeMaxMimeDepth(message.Body) >= MailParsingLimits.MaxMimeDepth)
             {
                 // Depth counts the top-level body as 1, so a body at the limit of 100 already
                 // triggers this warning.
-                warnings.Add(new ParseWarning("MimeDepthLimitReached", $"MIME構造のネスト段数が上限({100})に達しました。それより深い部分は解析されていない可能性があります。", ParseWarningSeverity.Warning));
+                warnings.Add(new ParseWarning("MimeDepthLimitReached", $"MIME構造のネスト段数が上限({MailParsingLimits.MaxMimeDepth})に達しました。それより深い部分は解析されていない可能性があります。", ParseWarningSeverity.Warning));
             }
 
             // 項目抽出中の予期しない例外はここで捕捉し、警告付きの空結果を返す。
@@ -252,10 +251,10 @@ namespace MailAnalyzer.Readers.Eml
 
             var receivedHeaders = GetHeaderValues(message, "Received").ToList();
             // At most 50 candidates are kept. Truncated reports that more were found.
-            var ipResult = ReceivedHeaderIpExtractor.Extract(receivedHeaders, 50);
+            var ipResult = ReceivedHeaderIpExtractor.Extract(receivedHeaders, MailParsingLimits.MaxSourceIpCandidatesToExtract);
             if (ipResult.Truncated)
             {
-                warnings.Add(new ParseWarning("SourceIpCandidatesTruncated", $"送信元IP候補が上限({50}件)を超えたため、一部のみ保持しました。", ParseWarningSeverity.Info, "SourceIpCandidates", true));
+                warnings.Add(new ParseWarning("SourceIpCandidatesTruncated", $"送信元IP候補が上限({MailParsingLimits.MaxSourceIpCandidatesToExtract}件)を超えたため、一部のみ保持しました。", ParseWarningSeverity.Info, "SourceIpCandidates", true));
             }
 
             // 複数値は区切り文字「|」で連結する。
@@ -273,14 +272,14 @@ namespace MailAnalyzer.Readers.Eml
 
             string? textBody = null;
             var htmlBodyExists = false;
-            string? htmlResult = null;
+            string? htmlBody = null;
             // If either body getter throws, htmlBodyExists stays false. textBody keeps whatever
             // was read before the failure.
             try
             {
                 textBody = message.TextBody;
-                htmlResult = message.HtmlBody;
-                htmlBodyExists = !string.IsNullOrEmpty(htmlResult);
+                htmlBody = message.HtmlBody;
+                htmlBodyExists = !string.IsNullOrEmpty(htmlBody);
             }
             catch (Exception ex)
             {
@@ -289,11 +288,11 @@ namespace MailAnalyzer.Readers.Eml
 
             // HTML is cut to 500,000 characters before tag stripping. Text derived from it
             // therefore comes from the cut HTML, and the text cap is checked again afterwards.
-            const int maxBodyChars = 500_000;
-            if (htmlResult is { Length: > 0 } && htmlResult.Length > maxBodyChars)
+            const int maxBodyChars = MailParsingLimits.MaxBodyCharsToAnalyze;
+            if (htmlBody is { Length: > 0 } && htmlBody.Length > maxBodyChars)
             {
                 warnings.Add(new ParseWarning("HtmlBodyTruncated", $"HTML本文が上限({maxBodyChars:N0}文字)を超えたため、解析対象を先頭部分に切り詰めました。以降のURL抽出等は不完全な場合があります。", ParseWarningSeverity.Info, "ExtractedUrls", true));
-                htmlResult = htmlResult[..maxBodyChars];
+                htmlBody = htmlBody[..maxBodyChars];
             }
 
             // This is captured before the HTML fallback, so URL extraction never scans text that
@@ -302,7 +301,7 @@ namespace MailAnalyzer.Readers.Eml
             // text/plain本文が空の場合はHTML本文からプレーンテキストを導出する.
             if (string.IsNullOrEmpty(textBody) && htmlBodyExists)
             {
-                textBody = HtmlTextUtility.StripTags(htmlResult!);
+                textBody = HtmlTextUtility.StripTags(htmlBody!);
             }
 
             // 上限はHTML本文と同じ500_000文字とし、超えた場合は先頭500_000文字へ切り詰める。
@@ -313,10 +312,10 @@ namespace MailAnalyzer.Readers.Eml
             }
 
             // At most 500 URLs are kept. Both inputs are the truncated bodies.
-            var urlExtractResult = UrlExtractor.Extract(htmlResult, textBodyFromMime ? textBody : null, 500);
+            var urlExtractResult = UrlExtractor.Extract(htmlBody, textBodyFromMime ? textBody : null, MailParsingLimits.MaxUrlsToExtract);
             if (urlExtractResult.Truncated)
             {
-                warnings.Add(new ParseWarning("UrlListTruncated", $"検出したURLが上限({500}件)を超えたため、一部のみ保持しました。", ParseWarningSeverity.Info, "ExtractedUrls", true));
+                warnings.Add(new ParseWarning("UrlListTruncated", $"検出したURLが上限({MailParsingLimits.MaxUrlsToExtract}件)を超えたため、一部のみ保持しました。", ParseWarningSeverity.Info, "ExtractedUrls", true));
             }
 
             if (urlExtractResult.RegexTimedOut)
@@ -339,7 +338,7 @@ namespace MailAnalyzer.Readers.Eml
             try
             {
                 // The depth is walked again here rather than reusing the earlier check.
-                var fingerprintResult = EmlContentFingerprint.Compute(message, null, ComputeMaxMimeDepth(message.Body) >= 100);
+                var fingerprintResult = EmlContentFingerprint.Compute(message, null, ComputeMaxMimeDepth(message.Body) >= MailParsingLimits.MaxMimeDepth);
                 contentFingerprint = fingerprintResult.Fingerprint;
                 attachmentSha256 = fingerprintResult.PartSha256;
             }
@@ -418,9 +417,9 @@ namespace MailAnalyzer.Readers.Eml
                 attachmentCount++;
                 // The counter is checked before any work. Exactly 100 attachments are kept, and
                 // the warning is added once, on the 101st.
-                if (attachmentCount > 100)
+                if (attachmentCount > MailParsingLimits.MaxAttachmentsToInspect)
                 {
-                    warnings.Add(new ParseWarning("AttachmentCountTruncated", $"添付ファイル数が上限({100}件)を超えたため、以降のメタデータ取得を打ち切りました。", ParseWarningSeverity.Warning, "Attachments"));
+                    warnings.Add(new ParseWarning("AttachmentCountTruncated", $"添付ファイル数が上限({MailParsingLimits.MaxAttachmentsToInspect}件)を超えたため、以降のメタデータ取得を打ち切りました。", ParseWarningSeverity.Warning, "Attachments"));
                     break;
                 }
 
@@ -473,7 +472,7 @@ namespace MailAnalyzer.Readers.Eml
             {
                 // The cap is checked before adding, so 500 are kept. The truncation warning
                 // appears only if a 501st mailbox exists.
-                if (result.Count >= 500)
+                if (result.Count >= MailParsingLimits.MaxRecipientsToExtract)
                 {
                     truncated = true;
                     break;
@@ -487,7 +486,7 @@ namespace MailAnalyzer.Readers.Eml
 
             if (truncated)
             {
-                warnings.Add(new ParseWarning("RecipientsTruncated", $"{targetFieldName}が上限({500}件)を超えたため、一部のみ保持しました。", ParseWarningSeverity.Info, targetFieldName, true));
+                warnings.Add(new ParseWarning("RecipientsTruncated", $"{targetFieldName}が上限({MailParsingLimits.MaxRecipientsToExtract}件)を超えたため、一部のみ保持しました。", ParseWarningSeverity.Info, targetFieldName, true));
             }
 
             return result;
