@@ -27,14 +27,14 @@ public sealed class AdBannerControl : Control
     public static readonly IReadOnlyList<float> CatchFontPxCandidates = [14.5f, 13.5f, 12.5f];
 
     /// <summary>更新通知帯・緑（通常の改版）。</summary>
-    private static readonly Color NormalLeft = System.Drawing.Color.FromArgb(0x12, 0x54, 0x4C);
+    private static readonly Color NormalLeft = Color.FromArgb(0x12, 0x54, 0x4C);
 
-    private static readonly Color NormalRight = System.Drawing.Color.FromArgb(0x1C, 0x78, 0x68);
+    private static readonly Color NormalRight = Color.FromArgb(0x1C, 0x78, 0x68);
 
     /// <summary>更新通知帯・赤（重要な改版）。帯と右端のチップの文字が同じ赤になる。</summary>
-    private static readonly Color CriticalLeft = System.Drawing.Color.FromArgb(0x78, 0x18, 0x18);
+    private static readonly Color CriticalLeft = Color.FromArgb(0x78, 0x18, 0x18);
 
-    private static readonly Color CriticalRight = System.Drawing.Color.FromArgb(0xAC, 0x2C, 0x24);
+    private static readonly Color CriticalRight = Color.FromArgb(0xAC, 0x2C, 0x24);
 
     /// <summary>更新通知帯の本文テキストの px 候補（<see cref="CatchFontPxCandidates"/> と同じ拡縮）。</summary>
     public static readonly IReadOnlyList<float> NoticeTextFontPxCandidates = [14.5f, 13.5f, 12.5f];
@@ -354,8 +354,7 @@ public sealed class AdBannerControl : Control
     }
 
     private static void DefaultNotifyFailure(string message) =>
-        System.Windows.Forms.MessageBox.Show(message, "広告リンク", System.Windows.Forms.MessageBoxButtons.OK,
-            System.Windows.Forms.MessageBoxIcon.Information);
+        MessageBox.Show(message, "広告リンク", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
     // --- 描画 ---
 
@@ -462,11 +461,11 @@ public sealed class AdBannerControl : Control
         }
 
         var geometry = ComputeGeometry(g, rect, layout.Mode);
-        int k = _hovering ? HoverLightenAmount : 0;
+        int lighten = _hovering ? HoverLightenAmount : 0;
         // Insetting by half a pixel and shrinking by 1 puts the 1px rim on pixel centres inside
         // the bounds, so no edge is half clipped.
         using (var frame = RoundedRect(new RectangleF(rect.X + 0.5f, rect.Y + 0.5f, rect.Width - 1f, rect.Height - 1f), 4f * u))
-        using (var fill = new LinearGradientBrush(rect, Lighten(NavyLeft, k), Lighten(NavyRight, k), LinearGradientMode.Horizontal))
+        using (var fill = new LinearGradientBrush(rect, Lighten(NavyLeft, lighten), Lighten(NavyRight, lighten), LinearGradientMode.Horizontal))
         using (var rim = new Pen(Border, 1f))
         {
             g.FillPath(fill, frame);
@@ -519,42 +518,42 @@ public sealed class AdBannerControl : Control
 
     private void PaintNotice(Graphics g, Rectangle rect, AdBannerMode mode, float u, UpdateNotice notice)
     {
-        var n = ComputeNoticeGeometry(g, rect, mode, notice);
+        var geometry = ComputeNoticeGeometry(g, rect, mode, notice);
         // The chip text reuses the left gradient colour, so it matches the band, red for critical
         // and green otherwise.
         var critical = notice.Kind == UpdateNoticeKind.Critical;
         var left = critical ? CriticalLeft : NormalLeft;
         var right = critical ? CriticalRight : NormalRight;
 
-        int k = _hovering ? HoverLightenAmount : 0;
-        using (var halo = RoundedRect(new RectangleF(rect.X + 0.5f, rect.Y + 0.5f, rect.Width - 1f, rect.Height - 1f), 4f * u))
-        using (var fill = new LinearGradientBrush(rect, Lighten(left, k), Lighten(right, k), LinearGradientMode.Horizontal))
+        int lighten = _hovering ? HoverLightenAmount : 0;
+        using (var frame = RoundedRect(new RectangleF(rect.X + 0.5f, rect.Y + 0.5f, rect.Width - 1f, rect.Height - 1f), 4f * u))
+        using (var fill = new LinearGradientBrush(rect, Lighten(left, lighten), Lighten(right, lighten), LinearGradientMode.Horizontal))
         using (var rim = new Pen(Border, 1f))
         {
-            g.FillPath(fill, halo);
-            g.DrawPath(rim, halo);
+            g.FillPath(fill, frame);
+            g.DrawPath(rim, frame);
         }
 
         using var measure = MeasureFormat();
         using var chipFormat = new StringFormat(measure) { Alignment = StringAlignment.Center };
-        using var chipFont = new Font("Yu Gothic UI", n.ChipFontPx, FontStyle.Bold, GraphicsUnit.Pixel);
-        using var textFont = new Font("Yu Gothic UI", n.TextFontPx, FontStyle.Bold, GraphicsUnit.Pixel);
-        using (var chipPath = RoundedRect(n.Chip, 3f * u))
+        using var chipFont = new Font("Yu Gothic UI", geometry.ChipFontPx, FontStyle.Bold, GraphicsUnit.Pixel);
+        using var textFont = new Font("Yu Gothic UI", geometry.TextFontPx, FontStyle.Bold, GraphicsUnit.Pixel);
+        using (var chipPath = RoundedRect(geometry.Chip, 3f * u))
         using (var chipBrush = new SolidBrush(Color.White))
         using (var chipText = new SolidBrush(critical ? CriticalLeft : NormalLeft))
         {
             g.FillPath(chipBrush, chipPath);
-            g.DrawString(notice.Chip, chipFont, chipText, n.Chip, chipFormat);
+            g.DrawString(notice.Chip, chipFont, chipText, geometry.Chip, chipFormat);
         }
 
         using (var textBrush = new SolidBrush(Color.White))
         {
-            g.DrawString(n.Text, textFont, textBrush, Widen(n.TextRect, n.Truncated ? 0f : WidenExtra), measure);
+            g.DrawString(geometry.Text, textFont, textBrush, Widen(geometry.TextRect, geometry.Truncated ? 0f : WidenExtra), measure);
         }
 
-        if (n.More is { } r)
+        if (geometry.More is { } r)
         {
-            using var moreFont = new Font("Yu Gothic UI", n.MoreFontPx, _hovering ? FontStyle.Bold | FontStyle.Underline : FontStyle.Bold, GraphicsUnit.Pixel);
+            using var moreFont = new Font("Yu Gothic UI", geometry.MoreFontPx, _hovering ? FontStyle.Bold | FontStyle.Underline : FontStyle.Bold, GraphicsUnit.Pixel);
             using var moreBrush = new SolidBrush(MoreColor);
             g.DrawString("確認する ›", moreFont, moreBrush, Widen(r, WidenExtra), measure);
         }
@@ -562,7 +561,7 @@ public sealed class AdBannerControl : Control
         if (Focused && ShowFocusCues)
         {
             // 広告帯と同じ点線のフォーカス枠。
-            using var focusPen = new Pen(Color.White, 1f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dot };
+            using var focusPen = new Pen(Color.White, 1f) { DashStyle = DashStyle.Dot };
             var inset = 2f * u;
             g.DrawRectangle(focusPen, rect.X + inset, rect.Y + inset, rect.Width - 2f * inset - 1f, rect.Height - 2f * inset - 1f);
         }
@@ -581,13 +580,13 @@ public sealed class AdBannerControl : Control
             g.MeasureString(text, font, PointF.Empty, format).Width;
 
         using var measure = MeasureFormat();
-        using var noticeFontName = new Font("Yu Gothic UI", NoticeChipFontPx * u, FontStyle.Bold, GraphicsUnit.Pixel);
-        using var noticeFontMore = new Font("Yu Gothic UI", NoticeMoreFontPx * u, FontStyle.Bold, GraphicsUnit.Pixel);
-        float centerY = (float)rect.Y + rect.Height / 2f;
-        float left = (float)rect.X + padX;
+        using var chipFont = new Font("Yu Gothic UI", NoticeChipFontPx * u, FontStyle.Bold, GraphicsUnit.Pixel);
+        using var moreFont = new Font("Yu Gothic UI", NoticeMoreFontPx * u, FontStyle.Bold, GraphicsUnit.Pixel);
+        float centerY = rect.Y + rect.Height / 2f;
+        float left = rect.X + padX;
 
         // 「vX.Y.Z」チップ。
-        float chipTextW = Width(g, measure, notice.Chip, noticeFontName) + 12f * u;
+        float chipTextW = Width(g, measure, notice.Chip, chipFont) + 12f * u;
         // The chip's height comes from the banner's name size (16u), not the chip font, so the
         // chip is as tall as the name text in the ad. At u = 1 it is a 16px box centred on the
         // banner.
@@ -600,7 +599,7 @@ public sealed class AdBannerControl : Control
         float textRight = rect.Right - padX;
         if (mode == AdBannerMode.Full)
         {
-            float moreW = Width(g, measure, "確認する ›", noticeFontMore);
+            float moreW = Width(g, measure, "確認する ›", moreFont);
             more = new RectangleF(rect.Right - padX - moreW, rect.Y, moreW, rect.Height);
             textRight = more.Value.X - 12f * u;
         }
@@ -643,7 +642,7 @@ public sealed class AdBannerControl : Control
     /// 0x0D becomes 0x1B.
     /// </summary>
     private static Color Lighten(Color c, int amount) =>
-        System.Drawing.Color.FromArgb(Math.Min(255, c.R + amount), Math.Min(255, c.G + amount), Math.Min(255, c.B + amount));
+        Color.FromArgb(Math.Min(255, c.R + amount), Math.Min(255, c.G + amount), Math.Min(255, c.B + amount));
 
     private static GraphicsPath RoundedRect(RectangleF r, float radius)
     {

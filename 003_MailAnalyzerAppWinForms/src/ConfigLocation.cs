@@ -4,15 +4,15 @@ namespace MailAnalyzer.App.WinForms;
 /// 設定ファイルの保存先。
 ///
 /// 通常起動なら既定の保存先。検証環境では、検証用DBと同じフォルダの中の
-/// config / legacy-config-unused フォルダ。産検用フォルダ直下には
+/// config / legacy-config-unused フォルダ。検証用フォルダ直下には
 /// 設定ファイルを作らない。
 /// </summary>
 /// <param name="Error">安全を確かめられないとき(重ね合わせ/リンク混入等で設定ファイルを書かせない)の理由。</param>
 public sealed record ConfigLocation(string? UserDirectory, string? LegacyDirectory, string? Error)
 {
     /// <summary>
-    /// 産検用として、DB と同じフォルダの中に用意する専用サブフォルダ。
-    /// 設定ファイルは産検用フォルダ直下ではなくこの中に保存する。
+    /// 検証用として、DB と同じフォルダの中に用意する専用サブフォルダ。
+    /// 設定ファイルは検証用フォルダ直下ではなくこの中に保存する。
     /// </summary>
     public const string VerificationConfigDirectoryName = "config";
     public const string VerificationLegacyDirectoryName = "legacy-config-unused";
@@ -65,7 +65,7 @@ public sealed record ConfigLocation(string? UserDirectory, string? LegacyDirecto
                 }
             }
 
-            // 産検用フォルダ自身もリンク確認の対象に含める。
+            // 検証用フォルダ自身もリンク確認の対象に含める。
             // reparse 点(シンボリックリンク/ジャンクション)は混入経路のため拒否する。
             foreach (string directory in new[] { dbDirectory, userDirectory, legacyDirectory })
             {

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Linq;
 using MailAnalyzer.Core.Analysis;
 using MailAnalyzer.Core.Campaigns;
 using MailAnalyzer.Core.Campaigns.Relation;

@@ -6,8 +6,7 @@ namespace MailAnalyzer.App.WinForms.Presentation;
 
 /// <summary>
 /// 分析結果から結果一覧の行（<see cref="ResultListRow"/>）を組み立てる表示変換層。
-/// 結果一覧の列の意味を1つに保つ（docs/design/RESULT_LIST.md）ため、行の生成を専用クラスに
-/// 切り出している（docs/design/RESULT_LIST_SORTING.md の5）。
+/// 結果一覧の列の意味を1つに保つため、行の生成を専用クラスに切り出している。
 /// </summary>
 public static class AnalysisResultListPresenter
 {

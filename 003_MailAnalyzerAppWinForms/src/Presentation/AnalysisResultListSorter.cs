@@ -3,8 +3,8 @@ using MailAnalyzer.Core.Models;
 namespace MailAnalyzer.App.WinForms.Presentation;
 
 /// <summary>
-/// 結果一覧の並べ替え（docs/design/RESULT_LIST_SORTING.md 参照）。
-/// 分析結果一覧（競合解決・作成実行の対象）には触れず、行の並びだけを扱う。
+/// 結果一覧の並べ替え。
+/// 分析結果一覧には触れず、行の並びだけを扱う。
 /// 再分析を行わず <see cref="ResultListRow"/> の比較キーで並べ替える。
 /// </summary>
 public static class AnalysisResultListSorter

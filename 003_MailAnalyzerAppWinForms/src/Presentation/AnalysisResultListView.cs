@@ -1,10 +1,7 @@
-using MailAnalyzer.Core.Models;
-using MailAnalyzer.Core.MailTime;
-
 namespace MailAnalyzer.App.WinForms.Presentation;
 
 /// <summary>
-/// 結果一覧の仮想・並べ替え対応表示層（docs/design/RESULT_LIST_SORTING.md の2）。
+/// 結果一覧の並べ替え対応表示層。
 /// 分析結果一覧そのものは並べ替えず、表示行の順だけを保持する。並べ替えの列定義・比較は
 /// <see cref="AnalysisResultListSorter"/>、表示文字列・比較キーは
 /// <see cref="AnalysisResultListPresenter"/> に置く。
@@ -29,7 +26,7 @@ public sealed class AnalysisResultListView
         DisplayRows = AnalysisResultListSorter.Sort(_sourceRows, SortState);
     }
 
-    /// <summary>列ヘッダークリック。分析結果一覧・作成実行には触れず、表示行の順だけを指定された順へ更新する。</summary>
+    /// <summary>列ヘッダークリック。分析結果一覧には触れず、表示行の順だけを指定された順へ更新する。</summary>
     public void ToggleSort(ResultListColumn column)
     {
         SortState = SortState.Toggle(column);
@@ -37,8 +34,8 @@ public sealed class AnalysisResultListView
     }
 
     /// <summary>
-    /// 仮想一覧の現在の表示行 <paramref name="displayIndex"/> を、分析結果一覧（競合解決・作成実行の
-    /// 対象）上のインデックス <see cref="ResultListRow.SourceIndex"/> へ解決する。範囲外なら −1。
+    /// 一覧の現在の表示行 <paramref name="displayIndex"/> を、分析結果一覧上のインデックス
+    /// <see cref="ResultListRow.SourceIndex"/> へ解決する。範囲外なら −1。
     /// </summary>
     public int SourceIndexAt(int displayIndex)
     {
@@ -51,7 +48,7 @@ public sealed class AnalysisResultListView
 
     /// <summary>
     /// 分析結果一覧上のインデックス <paramref name="sourceIndex"/> に対応する現在の表示行を引く
-    /// （作成結果の表示選択を、並べ替え後の表示行へ戻す際に使う）。見つからなければ −1。
+    /// （選択を、並べ替え後の表示行へ戻す際に使う）。見つからなければ −1。
     /// </summary>
     public int DisplayIndexOf(int sourceIndex)
     {

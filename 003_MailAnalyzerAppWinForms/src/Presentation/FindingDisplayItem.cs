@@ -1,4 +1,3 @@
-using System.Drawing;
 using MailAnalyzer.Core.Models;
 
 namespace MailAnalyzer.App.WinForms.Presentation;

@@ -1,17 +1,16 @@
-using System.Drawing;
 using MailAnalyzer.Core.Models;
 
 namespace MailAnalyzer.App.WinForms.Presentation;
 
 /// <summary>
 /// 結果一覧の「表示1行」。表示済み文字列に加え、列クリックで再分析せずに並べ替えるための
-/// 比較キーを持つ（docs/design/RESULT_LIST_SORTING.md の1）。比較は数値・時刻へ変換した値で
+/// 比較キーを持つ。比較は数値・時刻へ変換した値で
 /// 行うため、表示文字列には依存しない。文字列キーは分析時に正規化したもの
 /// （<see cref="Core.Storage.ComparisonValueNormalizer.NormalizeAddress"/>）かサニタイズ済みのみ。
 /// </summary>
-/// <param name="SourceIndex">元の分析結果一覧（競合解決・作成実行の対象）上のインデックス。</param>
+/// <param name="SourceIndex">元の分析結果一覧上のインデックス。</param>
 /// <param name="Cells">表示列。順序は一覧ヘッダーと対応する。</param>
-/// <param name="BackColor">状態の行色。一覧は仮想モードのため自動では描かれず、描画側が使う。</param>
+/// <param name="BackColor">状態の行色。</param>
 /// <param name="StatusKey">状態キー。</param>
 /// <param name="AttentionKey">要確認度キー。要確認度を持たない行は <c>null</c>。</param>
 /// <param name="ReceivedAtUtcKey">日時キー（<see cref="MailAnalyzer.Core.MailTime.MailTimestamp"/> 由来）。</param>

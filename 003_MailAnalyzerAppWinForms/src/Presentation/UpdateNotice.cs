@@ -1,5 +1,3 @@
-using MailAnalyzer.Core.Updates;
-
 namespace MailAnalyzer.App.WinForms.Presentation;
 
 /// <summary>起動時更新確認で見つかった更新お知らせ。URLはhttps検証済みでのみ作る。</summary>

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace MailAnalyzer.App.WinForms.Terms;
 
 /// <summary>ネイティブのダイアログを表示する境界。テストではオーナー指定を含めて呼び出しを記録する。</summary>

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace MailAnalyzer.App.WinForms.Terms;
 
 /// <summary>利用規約ビュアーを開く境界。テストは偽物を使い、実際のビュアー(別Form)は起動しない。</summary>

@@ -1,4 +1,3 @@
-using MailAnalyzer.Core.Terms;
 using MailAnalyzer.Storage.Sqlite;
 
 namespace MailAnalyzer.App.WinForms.Terms;

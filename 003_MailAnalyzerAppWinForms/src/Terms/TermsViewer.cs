@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace MailAnalyzer.App.WinForms.Terms;
 
 public enum TermsViewerEntryKind { Terms, ThirdPartyNotices, License }

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace MailAnalyzer.App.WinForms.Terms;
 
 /// <summary>
