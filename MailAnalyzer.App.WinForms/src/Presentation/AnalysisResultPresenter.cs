@@ -5,8 +5,7 @@ using MailAnalyzer.Core.Rules;
 namespace MailAnalyzer.App.WinForms.Presentation;
 
 /// <summary>
-/// 解析結果そのものは壊さず、表示にふさわしい日本語ラベル・色に変換する責務だけを持つ
-/// （開発指示書P1-05 — 表示モデル分離）。
+/// 解析結果そのものは壊さず、表示にふさわしい日本語ラベル・色に変換する責務だけを持つ。
 /// </summary>
 public static class AnalysisResultPresenter
 {
@@ -21,7 +20,7 @@ public static class AnalysisResultPresenter
         var (statusLabel, statusBack, statusFore) = MapStatus(outcome.Status);
 
         // 判定が成立しない状態（Success / PartialSuccess 以外）では
-        // 注意度を「参照できない状態」として返す（P0-03 — 未解析とは区別する）
+        // 注意度を「参照できない状態」として返す（未解析とは区別する）
         var meaningful = outcome.Status is MailAnalysisStatus.Success or MailAnalysisStatus.PartialSuccess;
 
         // These defaults stand whenever the status is not meaningful or there is no result. They
@@ -40,7 +39,7 @@ public static class AnalysisResultPresenter
         IReadOnlyList<MailInfoRow> mailInfo = Array.Empty<MailInfoRow>();
         IReadOnlyList<string> warnings = Array.Empty<string>();
 
-        // A result can be present even when the status is neither Success nor Limited. Findings,
+        // A result can be present even when the status is neither Success nor PartialSuccess. Findings,
         // mail details and parse warnings are still listed in that case, while the attention
         // fields keep the "ー" defaults. outcome.Message then appears only in StatusDetail.
         if (outcome.Result is { } result)
@@ -53,7 +52,7 @@ public static class AnalysisResultPresenter
                 // 迷惑メール判定に該当する場合は、注意度は変えずに表示ラベルと注記を上書きする。
                 if (SpamVerdictDisplay.TryGet(result, out var spamNote))
                 {
-                    attentionLabel = "黄色（迷惑メール判定）";
+                    attentionLabel = SpamVerdictDisplay.AttentionLabel;
                     note = spamNote;
                 }
             }
@@ -61,7 +60,7 @@ public static class AnalysisResultPresenter
             findings = result.Findings.Select(ToDisplayItem).ToList();
             // With no timestamp from the caller, the DateHeaderOnly resolver is used. The
             // Received-header rows in BuildTimestampRows appear only when the caller passes a
-            // timestamp whose Source is ReceivedHeader.
+            // timestamp whose Source is TrustedReceivedHeader.
             mailInfo = BuildMailInfo(result.MailData, timestamp ?? MailTimestampResolver.DateHeaderOnly.Resolve(result.MailData));
             // 参考情報もそのまま一覧に出し、ユーザーが原因を追えるようにする。
             warnings = result.MailData.ParseWarnings.Select(FormatWarning).ToList();
@@ -109,7 +108,7 @@ public static class AnalysisResultPresenter
     };
 
     /// <summary>
-    /// UI層内部の予期しないエラーを、実行時例外を素で漏らさず画面に出すための表示モデル（P2-10）。
+    /// UI層内部の予期しないエラーを、実行時例外を素で漏らさず画面に出すための表示モデル。
     /// Findingsは表示しない（中途状態の判定を出さない）。
     /// </summary>
     public static AnalysisResultViewModel UnexpectedGuiError() => new()
@@ -234,7 +233,7 @@ public static class AnalysisResultPresenter
         rows.AddRange(
         [
             new MailInfoRow("Message-ID", d.MessageId ?? "(取得できませんでした)"),
-            // P1-03: SPF/DKIMの結果は、信じて表示するものではなく、
+            // SPF/DKIMの結果は、信じて表示するものではなく、
             // 「メッセージに記録されていた未検証の認証情報」である旨を明記して表示する。
             new("SPF(メールヘッダーに記録された未検証の認証情報)", d.SpfResult ?? "(記載なし)"),
             new("DKIM(メールヘッダーに記録された未検証の認証情報)", d.DkimResult ?? "(記載なし)"),
@@ -250,7 +249,7 @@ public static class AnalysisResultPresenter
         return rows;
     }
 
-    /// <summary>P1-06: 受信日時の表示。Dateヘッダー優先／なければ Received最上段（出所を明示）／どちらもなければ「日時不明」。</summary>
+    /// <summary>受信日時の表示。Dateヘッダー優先／なければ Received最上段（出所を明示）／どちらもなければ「日時不明」。</summary>
     private static System.Collections.Generic.IEnumerable<MailInfoRow> BuildTimestampRows(CommonMailData d, MailTimestamp timestamp)
     {
         // A Date header always wins, even if the supplied timestamp came from a Received header.
@@ -341,7 +340,7 @@ public sealed class AnalysisResultViewModel
     public System.Drawing.Color AttentionForeColor { get; init; } = System.Drawing.Color.Black;
     public string AttentionNote { get; init; } = string.Empty;
 
-    /// <summary>判定行（線付きパネル）の塗り色。注意度クラスごとに淡い色を変える（P2-05：意味と色味を対にする）。</summary>
+    /// <summary>判定行（線付きパネル）の塗り色。注意度クラスごとに淡い色を変える（意味と色味を対にする）。</summary>
     public System.Drawing.Color AttentionNoteBackColor { get; init; } = System.Drawing.Color.FromArgb(0xF5, 0xF5, 0xF5);
 
     /// <summary>判定行の文字色。淡い塗りに対して十分なコントラストを持たせる。</summary>
