@@ -182,14 +182,14 @@ public sealed class MailAnalysisService
     {
         // More than 100 paths rejects the whole batch before any file is read; exactly 100 is
         // allowed.
-        if (filePaths.Count > 100)
+        if (filePaths.Count > MailParsingLimits.MaxBatchSize)
         {
             return new BatchAnalysisResult(
                 Status: BatchAnalysisStatus.RejectedTooManyFiles,
                 Items: Array.Empty<BatchAnalysisItem>(),
                 RequestedCount: filePaths.Count,
-                MaxAllowed: 100,
-                Message: $"選択されたファイル数({filePaths.Count}件)が上限(100件)を超えています。ファイル数を減らして再度お試しください。");
+                MaxAllowed: MailParsingLimits.MaxBatchSize,
+                Message: $"選択されたファイル数({filePaths.Count}件)が上限({MailParsingLimits.MaxBatchSize}件)を超えています。ファイル数を減らして再度お試しください。");
         }
 
         var items = new List<BatchAnalysisItem>(filePaths.Count);
@@ -216,7 +216,7 @@ public sealed class MailAnalysisService
             Status: BatchAnalysisStatus.Completed,
             Items: items,
             RequestedCount: filePaths.Count,
-            MaxAllowed: 100,
+            MaxAllowed: MailParsingLimits.MaxBatchSize,
             Message: null);
     }
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace MailAnalyzer.Core.Campaigns;
 
 /// <summary>関連性の判定結果。これが関連付けの唯一の正本。</summary>

@@ -1,4 +1,3 @@
-using System;
 using System.Net;
 using System.Text.RegularExpressions;
 
@@ -81,7 +80,7 @@ public static class ObservedSourceIpComparability
         return !parsed.Equals(IPAddress.IPv6None) &&
                !parsed.IsIPv6LinkLocal &&
                !parsed.IsIPv6SiteLocal &&
-               (parsed.GetAddressBytes()[0] & 0xFE) != 0xFC &&
+               (bytes[0] & 0xFE) != 0xFC &&
                !parsed.IsIPv6Multicast;
     }
 

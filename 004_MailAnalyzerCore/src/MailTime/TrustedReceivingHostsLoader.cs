@@ -1,12 +1,11 @@
 using System.Diagnostics;
-using System.IO;
 using System.Text.Json;
 using MailAnalyzer.Core.Profiles;
 
 namespace MailAnalyzer.Core.MailTime;
 
 /// <summary>
-/// TrustedReceivingHosts.json の読み込み口。ファイルの読み込みを行う。
+/// trusted-receiving-hosts.json の読み込み口。ファイルの読み込みを行う。
 /// </summary>
 public static class TrustedReceivingHostsLoader
 {

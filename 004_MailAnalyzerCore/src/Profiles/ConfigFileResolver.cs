@@ -4,7 +4,7 @@ using System.Text;
 namespace MailAnalyzer.Core.Profiles;
 
 /// <summary>
-/// 設定ファイルの読み込み(解決)と、旧パス(配布物内 config/)から新パス(<see cref="ProfilePaths.UserConfigDirectory"/>)への移行を担当する(ADR-0118)。
+/// 設定ファイルの読み込み(解決)と、旧パス(配布物内 config/)から新パス(<see cref="ProfilePaths.UserConfigDirectory"/>)への移行を担当する。
 /// <para>
 /// 移行方針: 旧パスにあるファイルを新パスへ*コピー*する(フェールセーフ)。旧ファイルは自動では消さない。
 /// 移行するのは <see cref="ConfigFileSpecs"/> に列挙された設定ファイルのみであり、他のファイル・フォルダは一切触らない。
@@ -18,13 +18,13 @@ public sealed class ConfigFileResolver
 	/// <summary>移行制御用の予約名(ユーザー設定保存先直下の隠しディレクトリ)。設定ファイル名として使われてはならない。</summary>
 	public const string MigrationDirectoryName = ".migration";
 
-	/// <summary>移行中の一時ファイルの拡張子。名前から自身が作成したファイルと分かるよう、ファイル名先頭はFileId(<see cref="ConfigFileSpecs"/>)を基準とする。</summary>
+	/// <summary>移行中の一時ファイルの拡張子。名前から自身が作成したファイルと分かるよう、ファイル名先頭は設定ファイル名(<see cref="ConfigFileSpecs"/>)を基準とする。</summary>
 	public const string TempFileExtension = ".tmp";
 
 	/// <summary>移行完了マーカーの拡張子。ファイルの存否を見るだけで、ファイル内容は解析しない。</summary>
 	public const string MarkerFileExtension = ".migrated";
 
-	/// <summary>設定JSONの読み込み上限(DoS対策、ADR-0103)。移行時のコピーもこの上限を超えるファイルは対象外とする。</summary>
+	/// <summary>設定JSONの読み込み上限(DoS対策)。移行時のコピーもこの上限を超えるファイルは対象外とする。</summary>
 	public const long MaxConfigFileBytes = 16 * 1024 * 1024;
 
 	/// <summary>放置された移行用一時ファイルを削除対象とする経過時間。</summary>
@@ -50,7 +50,7 @@ public sealed class ConfigFileResolver
 	public string MigrationDirectory => Path.Combine(_userDirectory, MigrationDirectoryName);
 
 	/// <summary>
-	/// 使用する設定ファイルを解決する(ADR-0118)。状態別の挙動は以下の通り。
+	/// 使用する設定ファイルを解決する。状態別の挙動は以下の通り。
 	/// <list type="bullet">
 	/// <item>新パスに存在する: 新パスを使う。旧パスにも残っていた場合は削除せず、必要であれば移行マーカーのみ作成する。</item>
 	/// <item>新パスに無く移行マーカーが存在する: 設定ファイルがないものとして正常継続する(再移行しない、起動失敗にしない)。</item>
@@ -81,7 +81,7 @@ public sealed class ConfigFileResolver
 			}
 
 			// 移行済みマーカーがあるのに新パスにファイルがない場合、ユーザーが意図的に削除したと扱い再移行しない。
-			// (ADR-0118: 設定ファイルがないものとして正常継続する)
+			// (設定ファイルがないものとして正常継続する)
 			if (File.Exists(MarkerPath(spec)))
 			{
 				return new ConfigResolution(userPath, ConfigSource.NotFound);
@@ -200,7 +200,7 @@ public sealed class ConfigFileResolver
 	}
 
 	/// <summary>
-	/// 移行完了マーカーを作成する(ADR-0118)。ベストエフォート: 失敗しても例外を投げず、次回起動時に再試行する。
+	/// 移行完了マーカーを作成する。ベストエフォート: 失敗しても例外を投げず、次回起動時に再試行する。
 	/// マーカーが削除された場合は、新パスにファイルが無ければ旧ファイルから再移行される。
 	/// </summary>
 	private void TryWriteMarker(ConfigFileSpec spec)
@@ -229,7 +229,7 @@ public sealed class ConfigFileResolver
 	}
 
 	/// <summary>
-	/// 自身が作成した形式に合う放置された一時ファイル(<c>{FileId}.{guid32桁}.tmp</c>)のみを安全な範囲で削除する。
+	/// 自身が作成した形式に合う放置された一時ファイル(<c>{FileName}.{guid32桁}.tmp</c>)のみを安全な範囲で削除する。
 	/// 再解析ポイントは対象外とする。
 	/// </summary>
 	private static void CleanUpStaleTempFiles(string migrationDirectory)
@@ -268,7 +268,7 @@ public sealed class ConfigFileResolver
 		}
 	}
 
-	/// <summary><c>{FileId}.{guid32桁}.tmp</c> の形式に合うか。<see cref="ConfigFileSpecs"/> に登録されたFileId のみを対象とする。</summary>
+	/// <summary><c>{FileName}.{guid32桁}.tmp</c> の形式に合うか。<see cref="ConfigFileSpecs"/> に登録されたFileName のみを対象とする。</summary>
 	private static bool IsOwnTempFileName(string name)
 	{
 		foreach (ConfigFileSpec spec in ConfigFileSpecs.All)

@@ -5,7 +5,7 @@ namespace MailAnalyzer.Core.Profiles;
 /// <param name="Validate"><see cref="ProfileLoadStatus.Loaded"/> のときだけ安全に新パスへコピーする。</param>
 public sealed record ConfigFileSpec(string FileName, Func<string, ProfileLoadStatus> Validate);
 
-/// <summary>移行対象の設定ファイルの一覧(ADR-0118)。列挙にないファイルは移行しない。</summary>
+/// <summary>移行対象の設定ファイルの一覧。列挙にないファイルは移行しない。</summary>
 public static class ConfigFileSpecs
 {
 	/// <summary>

@@ -1,6 +1,6 @@
 namespace MailAnalyzer.Core.Profiles;
 
-/// <summary>設定ファイルの解決と移行の結果(ADR-0118)。</summary>
+/// <summary>設定ファイルの解決と移行の結果。</summary>
 /// <param name="Path">実際に使用する設定ファイルの絶対パス。存在しない場合もある(その場合 <see cref="Source"/> は <see cref="ConfigSource.NotFound"/>)。</param>
 /// <param name="Source">使用するパスの出所。</param>
 /// <param name="Message">UIに表示できる補足(移行失敗の通知等)。</param>

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using MailAnalyzer.Core.Abstractions;
 using MailAnalyzer.Core.Models;
 

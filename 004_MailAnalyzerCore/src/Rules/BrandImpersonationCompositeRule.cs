@@ -20,9 +20,9 @@ public sealed class BrandImpersonationCompositeRule : ICompositeRule
         // BrandSenderDomainMismatchRule stops after its first finding, so at most one exists here.
         // Its TargetName selects the brand checked below.
         var senderFinding = baseFindings.FirstOrDefault(f => f.RuleId == BrandSenderDomainMismatchRule.Id);
-        var linkFinding = baseFindings.Any(f => f.RuleId == BrandLinkDomainMismatchRule.Id);
+        var hasLinkFinding = baseFindings.Any(f => f.RuleId == BrandLinkDomainMismatchRule.Id);
 
-        if (senderFinding is null || !linkFinding)
+        if (senderFinding is null || !hasLinkFinding)
         {
             yield break;
         }

@@ -1,4 +1,3 @@
-using MailAnalyzer.Core.Models;
 using MailAnalyzer.Core.Text;
 
 namespace MailAnalyzer.Core.Rules;

@@ -1,5 +1,3 @@
-using MailAnalyzer.Core.Models;
-
 namespace MailAnalyzer.Core.Rules;
 
 /// <summary>

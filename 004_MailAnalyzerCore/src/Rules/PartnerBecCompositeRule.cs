@@ -26,8 +26,8 @@ public sealed class PartnerBecCompositeRule : ICompositeRule
         IReadOnlyList<AnalysisFinding> baseFindings,
         AnalysisContext context)
     {
-        bool hasCompanyImpersonation = baseFindings.Any(f => f.RuleId == PartnerImpersonationRule.Id);
-        if (!hasCompanyImpersonation)
+        bool hasPartnerImpersonation = baseFindings.Any(f => f.RuleId == PartnerImpersonationRule.Id);
+        if (!hasPartnerImpersonation)
         {
             yield break;
         }

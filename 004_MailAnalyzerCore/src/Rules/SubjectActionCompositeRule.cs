@@ -4,7 +4,7 @@ using MailAnalyzer.Core.Models;
 namespace MailAnalyzer.Core.Rules;
 
 /// <summary>
-/// COMPOSITE_SUBJECT_ACTION / 件名と行動要求の組み合わせルール(ADR-0115)。
+/// COMPOSITE_SUBJECT_ACTION / 件名と行動要求の組み合わせルール。
 /// 同一メール単位で,件名が強い不審語(ログイン誘導・支払い/受取口座誘導・懸賞/ポイント励起)
 /// であり,本文にログイン/認証情報誘導または振り込み/送金/口座変更誘導が存在し,かつ外部URLが
 /// 存在する場合に警告する。件名に表示された意味に反して本文で別の行動が求められる件名なりすましと,
@@ -28,18 +28,18 @@ public sealed class SubjectActionCompositeRule : ICompositeRule
 	/// </summary>
 	public IEnumerable<AnalysisFinding> Evaluate(CommonMailData mailData, IReadOnlyList<AnalysisFinding> baseFindings, AnalysisContext context)
 	{
-		bool externalUrl = HasFinding(baseFindings, "EXTERNAL_URL_PRESENCE");
+		bool hasExternalUrl = HasFinding(baseFindings, "EXTERNAL_URL_PRESENCE");
 		bool hasCredentialIntent = CredentialLikeIntentRuleIds.Any(id => HasFinding(baseFindings, id));
 
 		// ログイン誘導・認証情報要求・外部URLがすべて揃う場合は、本ルールでは警告しない。
-		if (HasFinding(baseFindings, "INTENT_LOGIN_REDIRECT") && externalUrl && hasCredentialIntent)
+		if (HasFinding(baseFindings, "INTENT_LOGIN_REDIRECT") && hasExternalUrl && hasCredentialIntent)
 		{
 			yield break;
 		}
 
 		// Every warning below needs an external URL, so without one this rule never returns a
 		// finding.
-		if (!externalUrl)
+		if (!hasExternalUrl)
 		{
 			yield break;
 		}

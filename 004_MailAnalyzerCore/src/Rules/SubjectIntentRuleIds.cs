@@ -1,5 +1,3 @@
-using MailAnalyzer.Core.Models;
-
 namespace MailAnalyzer.Core.Rules;
 
 /// <summary>件名の意図所見の Id。</summary>

@@ -5,7 +5,7 @@ using MailAnalyzer.Core.Text;
 namespace MailAnalyzer.Core.Rules;
 
 /// <summary>
-/// 表示名・件名に不可視文字・方向制御文字・表示上区別しにくい書式制御文字が含まれているかを検出する(ADR-0117)。
+/// 表示名・件名に不可視文字・方向制御文字・表示上区別しにくい書式制御文字が含まれているかを検出する。
 /// <para>
 /// 内部文字列(Unicode abuse 判定)には常に生値を使い、ログ/UI/メール文面には <see cref="BidiTextAnalyzer.ToSafeDisplayToken"/> または
 /// <see cref="BidiTextAnalyzer.SanitizeForDisplay"/> 経由でのみ表示する。本ルールは説明文に文字の種類のカウントを挙げず、

@@ -4,7 +4,7 @@ using MailAnalyzer.Core.Models;
 namespace MailAnalyzer.Core.Rules;
 
 /// <summary>
-/// COMPOSITE_VOTE_TAKEOVER / 投票・応援依頼のアカウント乗っ取り型スパム(ADR-0116)。
+/// COMPOSITE_VOTE_TAKEOVER / 投票・応援依頼のアカウント乗っ取り型スパム。
 /// INTENT_VOTE_OR_SUPPORT_REQUEST(投票・いいね・応援を求める)が存在し、かつ外部URLが存在し、
 /// さらに本文にログイン/認証情報誘導が併存する場合に、SNS等で見られる
 /// 「正規アカウントが乗っ取られて友人・知人になりすまして送信する投票依頼スパム」の型として警告する。

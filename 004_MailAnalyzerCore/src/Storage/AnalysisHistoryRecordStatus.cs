@@ -1,7 +1,7 @@
 namespace MailAnalyzer.Core.Storage;
 
 /// <summary>
-/// 解析経歴への記録の結果。
+/// 解析履歴への記録の結果。
 /// </summary>
 public enum AnalysisHistoryRecordStatus
 {

@@ -1,9 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using MailAnalyzer.Core.Models;
-using MailAnalyzer.Core.Text;
-
 namespace MailAnalyzer.Core.Storage;
 
 /// <summary>Saved form of an analyzed mail result (records, not raw mime).</summary>

@@ -1,5 +1,3 @@
-using MailAnalyzer.Core.Models;
-
 namespace MailAnalyzer.Core.Storage;
 
 /// <summary>Outcome of a single mail save operation.</summary>

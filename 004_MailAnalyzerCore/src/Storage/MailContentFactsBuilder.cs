@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using MailAnalyzer.Core.Models;
 
 namespace MailAnalyzer.Core.Storage;

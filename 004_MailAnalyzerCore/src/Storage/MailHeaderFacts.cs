@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
-using MailAnalyzer.Core.Models;
 
 namespace MailAnalyzer.Core.Storage;
 

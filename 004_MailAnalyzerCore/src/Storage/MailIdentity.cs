@@ -1,12 +1,9 @@
-using System.Text.Json;
-
 namespace MailAnalyzer.Core.Storage;
 
 /// <summary>
-/// The identity union of one stored mail (F2.2b §5.1): the raw-file SHA256,
-/// every core-relevant header the service parsed for the stored MAIL output,
-/// and the derived anchor. SUP-CORE-001 — identity is a
-/// plain union over exact identifier facts; no fuzzy layer here.
+/// The identity union of one stored mail: the raw-file SHA256, every core header the reader
+/// parsed, and the derived anchor. Identity is a plain union over exact identifier facts; no
+/// fuzzy layer here.
 /// </summary>
 public sealed record MailIdentityFacts
 {
@@ -19,10 +16,9 @@ public sealed record MailIdentityFacts
     }
 
     /// <summary>
-    /// The input mail's true file SHA256 (lowercase hex), when readable. Null when
-    /// the caller did not supply one (stored MAIL without `original.mail`): a SHA256 of the MAIL
-    /// output is NOT a substitute for the original bytes, so it is recorded absent rather than
-    /// aliased.
+    /// The input mail's true file SHA256 (lowercase hex), when readable. Null when the caller did
+    /// not supply one: a hash of anything else is not a substitute for the original bytes, so it
+    /// is recorded absent rather than aliased.
     /// </summary>
     public string? RawFileSha256 { get; private init; }
     /// <summary>Core `Message-ID`, angle brackets stripped, as parsed (case preserved).</summary>
@@ -132,7 +128,7 @@ public sealed record MailIdentityComparison(
 /// mail id and the identity facts the duplicate check resolved under.</summary>
 public sealed record KnownMailIdentity(string MailId, MailIdentityFacts Facts);
 
-/// <summary>The full duplicate-check verdict for one incoming mail (F2.2b §5.2):
+/// <summary>The full duplicate-check verdict for one incoming mail:
 /// the three-way result plus the mail matched (if any), every candidate
 /// compared, and the other candidates matched as well.</summary>
 /// <param name="Verdict">Dedup verdict for the incoming mail.</param>

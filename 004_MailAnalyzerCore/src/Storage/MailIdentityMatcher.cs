@@ -1,6 +1,3 @@
-using System.Linq;
-using MailAnalyzer.Core.Models;
-
 namespace MailAnalyzer.Core.Storage;
 
 /// <summary>
@@ -97,7 +94,7 @@ public static class MailIdentityMatcher
 
         // The basis is fixed now but is only returned if the header and content stage also finds
         // no differences or gaps.
-        var by = haveMessageId ? MailIdentityBasis.MessageIdWithEvidence : MailIdentityBasis.ContentWithoutMessageId;
+        var basis = haveMessageId ? MailIdentityBasis.MessageIdWithEvidence : MailIdentityBasis.ContentWithoutMessageId;
         var sameReasons = new List<MailIdentityReason>
         {
             haveMessageId ? MailIdentityReason.MessageIdMatchedWithEvidence : MailIdentityReason.ContentMatchedWithoutMessageId,
@@ -125,7 +122,7 @@ public static class MailIdentityMatcher
         // ImportantHeadersMatched, ContentMatched].
         sameReasons.Add(MailIdentityReason.ImportantHeadersMatched);
         sameReasons.Add(MailIdentityReason.ContentMatched);
-        return new MailIdentityComparison(MailIdentityVerdict.SameMail, by, sameReasons);
+        return new MailIdentityComparison(MailIdentityVerdict.SameMail, basis, sameReasons);
     }
 
     // 重要ヘッダー (Reply-To / Return-Path / 差出人表示名 / Cc / Authentication-Results) を比べる。

@@ -1,13 +1,8 @@
 namespace MailAnalyzer.Core.Storage;
 
-// These records preserve the per-mail forensic details that the normalized JSON
-// envelope reports for a stored mail. They are stored-mail values, not analysis
-// output: a StoredMail is the imported input artifact, so its recipients, received
-// header addresses, URLs, attachments, and parse warnings live here beside
-// StoredSenderSummary rather than being copied into the analysis result. Keeping
-// them in the Storage layer avoids making StoredMail depend on analysis types
-// (AnalyzedUrl, AnalyzedAttachment, or analysis warnings), matching the leaf-record
-// style used by StoredSenderSummary.
+// These records preserve the per-mail details stored beside an analyzed mail: its
+// recipients, received header addresses, URLs, attachments and parse warnings. They are
+// stored-mail values, not analysis output, so they do not depend on analysis types.
 
 /// <summary>
 /// A stored <c>To</c>, <c>Cc</c>, or <c>Bcc</c> recipient preserved with its

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace MailAnalyzer.Core.Terms;
 
 /// <summary>
@@ -35,16 +32,13 @@ public sealed class TermsConsentGate
         var loaded = _loadDocument();
         if (loaded.IsSuccess is false)
         {
-            // 状態表示5規約確認前文書不正
             trace.Add(TermsGateState.TermsInvalid);
             _prompt.ReportTermsError(loaded);
-            // 遷移7規約不正の終了
             trace.Add(TermsGateState.Exited);
-            return new TermsGateResult(false, 3, trace);
+            return new TermsGateResult(false, TermsGateResult.ExitCodeTermsError, trace);
         }
 
         var document = loaded.Document!;
-        // 状態表示6規約確認後 / ガード1規約有効
         trace.Add(TermsGateState.TermsVerified);
 
         var load = _store.Load();
@@ -56,17 +50,14 @@ public sealed class TermsConsentGate
                 // change elsewhere in the version does not ask again.
                 if (load.Record!.TermsVersion.IsSameMajor(document.Version))
                 {
-                    // 状態表示11適合済み / 遷移11適合済み
                     trace.Add(TermsGateState.ConsentValid);
-                    return new TermsGateResult(true, 0, trace);
+                    return new TermsGateResult(true, TermsGateResult.ExitCodeProceed, trace);
                 }
 
-                // 遷移10同意破棄 / ガード4メジャー不一致
                 trace.Add(TermsGateState.MajorVersionMismatch);
                 reason = TermsConsentReason.MajorVersionChanged;
                 break;
             case TermsConsentLoadStatus.Missing:
-                // 遷移8未同意 / ガード2同意レコード不在
                 trace.Add(TermsGateState.NotConsented);
                 reason = TermsConsentReason.FirstConsent;
                 break;
@@ -80,14 +71,12 @@ public sealed class TermsConsentGate
 
         if (_prompt.RequestConsent(document, reason!.Value) is not TermsConsentDecision.Agree)
         {
-            // 遷移9拒否の終了 / ガード5拒否
             trace.Add(TermsGateState.Declined);
             trace.Add(TermsGateState.Exited);
             // Declining is not an error, so it exits with code 0, separate from codes 3 and 4.
-            return new TermsGateResult(false, 0, trace);
+            return new TermsGateResult(false, TermsGateResult.ExitCodeDeclined, trace);
         }
 
-        // 状態表示10同意選択後 / ガード6同意
         trace.Add(TermsGateState.Agreed);
 
         // Repeats only while the user chooses Retry. Each attempt builds a new record from the
@@ -98,21 +87,17 @@ public sealed class TermsConsentGate
             var save = _store.Save(record);
             if (save.IsSuccess)
             {
-                // 状態表示11適合済み / 遷移12保存成功の遷移 / ガード7保存成功
                 trace.Add(TermsGateState.SaveSucceeded);
-                return new TermsGateResult(true, 0, trace);
+                return new TermsGateResult(true, TermsGateResult.ExitCodeProceed, trace);
             }
 
-            // 状態表示9保存失敗
             trace.Add(TermsGateState.SaveFailed);
             if (_prompt.ReportSaveFailure(save) is not TermsSaveFailureChoice.Retry)
             {
-                // 遷移13終了の終了 / ガード9終了選択
                 trace.Add(TermsGateState.Exited);
-                return new TermsGateResult(false, 4, trace);
+                return new TermsGateResult(false, TermsGateResult.ExitCodeSaveFailed, trace);
             }
 
-            // 遷移14再試行 / ガード8リトライ選択
             trace.Add(TermsGateState.SaveRetry);
         }
     }

@@ -1,7 +1,4 @@
-using System;
 using System.Globalization;
-using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -196,7 +193,6 @@ public sealed class TermsConsentStore
             var directory = Path.GetDirectoryName(Path.GetFullPath(_path));
             if (string.IsNullOrEmpty(directory))
             {
-                // 観測性1保存失敗コード
                 return TermsConsentSaveResult.Fail(
                     TermsConsentSaveFailure.Directory,
                     "保存先のフォルダを決められません。",
@@ -233,7 +229,6 @@ public sealed class TermsConsentStore
             var reloaded = Load();
             if (reloaded.Status is not TermsConsentLoadStatus.Valid || reloaded.Record != record)
             {
-                // 観測性1保存失敗コード
                 return TermsConsentSaveResult.Fail(
                     TermsConsentSaveFailure.Verify,
                     "保存後に読み戻した内容が、保存した内容と一致しません。",

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Text;
 
 namespace MailAnalyzer.Core.Text;

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MailAnalyzer.Core.Updates;
 
 /// <summary>

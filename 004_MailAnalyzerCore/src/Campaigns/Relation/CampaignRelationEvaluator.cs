@@ -41,10 +41,10 @@ public sealed class CampaignRelationEvaluator
 
         var evidence = new List<RelationEvidence>();
 
-        // 1) Map every observed C2 evidence into one or more relation-evidence items.
+        // 1) Map every observed candidate evidence into one or more relation-evidence items.
         foreach (var e in candidateEvidence.DistinctBy(e => (e.Type, e.ComparisonKey)))
         {
-            var mapped = MapC2Evidence(e);
+            var mapped = MapCandidateEvidence(e);
             if (mapped is not null)
             {
                 evidence.Add(mapped);
@@ -93,7 +93,7 @@ public sealed class CampaignRelationEvaluator
 
     // --- Mapping ------------------------------------------------------------------
 
-    private RelationEvidence? MapC2Evidence(CampaignMatchEvidence e)
+    private RelationEvidence? MapCandidateEvidence(CampaignMatchEvidence e)
     {
         // The shared mail count excludes the current mail, so the total includes it.
         int? total = e.SharedMailCount is { } n ? n + 1 : null;
@@ -133,18 +133,18 @@ public sealed class CampaignRelationEvaluator
                 band, mailsWithValue, UrlHostRole.Unknown, null, false, reason);
         }
 
-        var caseStrength = _policy.KnownUrlHostRoleStrengths[role];
+        var roleStrength = _policy.KnownUrlHostRoleStrengths[role];
         var roleName = "URL_ROLE_" + role.ToString().ToUpperInvariant();
 
         // Known hosts take their strength from the role, not from the frequency table.
         if (role == UrlHostRole.BrandOfficial)
         {
             return new RelationEvidence(RelationEvidenceKind.BrandOfficialUrlHost, RelationEvidenceCategory.BrandAndContent,
-                RelationEvidenceNature.Contextual, caseStrength, e.ComparisonKey, e.CurrentValue, e.CandidateValue,
+                RelationEvidenceNature.Contextual, roleStrength, e.ComparisonKey, e.CurrentValue, e.CandidateValue,
                 FeatureFrequencyBand.KnownShared, mailsWithValue, role, null, false, roleName);
         }
         return new RelationEvidence(RelationEvidenceKind.UrlHost, RelationEvidenceCategory.LinkInfrastructure,
-            RelationEvidenceNature.Positive, caseStrength, e.ComparisonKey, e.CurrentValue, e.CandidateValue,
+            RelationEvidenceNature.Positive, roleStrength, e.ComparisonKey, e.CurrentValue, e.CandidateValue,
             FeatureFrequencyBand.KnownShared, mailsWithValue, role, null, false, roleName);
     }
 
@@ -215,7 +215,7 @@ public sealed class CampaignRelationEvaluator
 
             var domain = e.Kind == RelationEvidenceKind.FromDomain
                 ? e.ComparisonKey
-                : MailAnalyzer.Core.Storage.ComparisonValueNormalizer.ExtractDomain(e.ComparisonKey!);
+                : ComparisonValueNormalizer.ExtractDomain(e.ComparisonKey!);
 
             // Matches the brand domain itself or any subdomain. The leading dot stops
             // "notexample.com" from matching "example.com". An address with no extractable domain

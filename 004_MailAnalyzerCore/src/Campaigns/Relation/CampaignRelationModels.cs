@@ -2,7 +2,7 @@ namespace MailAnalyzer.Core.Campaigns.Relation;
 
 /// <summary>
 /// A single, individually auditable fact explaining why two mails stand in the
-/// computed campaign relation (plan &#167; C5 / D3.1). Compliance needs to be able to
+/// computed campaign relation. Compliance needs to be able to
 /// point at exactly <em>this</em> token or <em>that</em> recipient and say "this is why
 /// the tool judged them to be the same campaign".
 /// </summary>
@@ -21,10 +21,9 @@ public sealed record RelationEvidence(
     bool IsRedundant = false,
     string? StrengthReason = null);
 
-/// <summary>One per <see cref="RelationEvidenceCategory"/> (plan &#167; 6.4 / D2.4): the
-/// category's <see cref="RelationEvidenceCategory.GroupStrengthTotal"/> percentage points collapse
-/// into a single band, never a per-evidence sum -- <see cref="Evidence"/> is the itemised
-/// audit trail behind that one band.</summary>
+/// <summary>One per <see cref="RelationEvidenceCategory"/>: the category's evidence collapses into a
+/// single effective strength, never a per-evidence sum -- <see cref="Evidence"/> is the itemised
+/// audit trail behind that one strength.</summary>
 public sealed record RelationCategorySummary(
     RelationEvidenceCategory Category,
     RelationEvidenceStrength? EffectiveStrength,
@@ -32,12 +31,8 @@ public sealed record RelationCategorySummary(
     string? AggregationNote = null);
 
 /// <summary>The fully-computed relation of two mails: a per-mail evidence trail, the
-/// per-category aggregation that feeds the site-4/5/6 band mapping, the matched level,
-/// and which relation-rule revision produced it (A4/A5). The relation <em>level</em>
-/// and the product-wide grouping threshold
-/// (<see cref="CampaignDetectionSettings.MinimumGroupingBand"/>, plan &#167; D5) are
-/// deliberately independent -- raising the grouping threshold must never change a
-/// mail's <see cref="Level"/>.</summary>
+/// per-category aggregation, the matched level, and which relation-rule revision produced
+/// it.</summary>
 public sealed record CampaignRelationResult(
     string CurrentMailId,
     string CandidateMailId,
