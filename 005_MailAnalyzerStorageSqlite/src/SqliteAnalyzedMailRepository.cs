@@ -91,8 +91,8 @@ last_saved_at_utc = $now
         string mailId;
         // The verdict stays default on both hash paths, where the matcher is not run.
         MailIdentityVerdict verdict = default;
-        var identityConflict = false;
-        var mailsWrote = true;
+        var createdNewMail = false;
+        var mailWritten = true;
         if (shaMailId is not null)
         {
             mailId = shaMailId;
@@ -105,7 +105,7 @@ last_saved_at_utc = $now
                 // just as on a fresh insert.
                 foreach (var table in MailChildTables)
                 {
-                    _ = Execute(
+                    Execute(
                         connection,
                         transaction,
                         "DELETE FROM " + table + " WHERE mail_id = $mail_id;",
@@ -119,7 +119,7 @@ last_saved_at_utc = $now
             {
                 // The hash belongs to a file attached to another record. That record's data, built
                 // from its own file, is left as is, and only this file's source row is refreshed.
-                mailsWrote = false;
+                mailWritten = false;
                 EnsureCanonicalRows(connection, transaction, mailId, now);
             }
 
@@ -135,7 +135,7 @@ last_saved_at_utc = $now
             {
                 // 同一実体は既存のメールレコードに集約し、こちら側のSHA-256をぶら下げるだけにする。
                 mailId = matchedId;
-                mailsWrote = false;
+                mailWritten = false;
                 EnsureCanonicalRows(connection, transaction, mailId, now);
                 UpsertSource(connection, transaction, mailId, mail, now);
             }
@@ -143,7 +143,7 @@ last_saved_at_utc = $now
             {
                 // Every verdict reaching this branch creates a new record, including SameMail without
                 // a matched id.
-                identityConflict = true;
+                createdNewMail = true;
                 // This is a fresh random id in the hyphenated 36-character form; mail_id is never
                 // derived from the content.
                 mailId = Guid.NewGuid().ToString("D");
@@ -158,12 +158,12 @@ last_saved_at_utc = $now
         // The analysis is rewritten whenever the mail row was written, whether updated or newly
         // created, or when this rule-set version has none yet. A file that only attaches to an
         // existing mail which already has this version's analysis changes nothing here.
-        var analysisWrote = mailsWrote || !hadAnalysis;
-        if (analysisWrote)
+        var analysisWritten = mailWritten || !hadAnalysis;
+        if (analysisWritten)
         {
             // Delete-then-insert keeps at most one analysis per mail and rule-set version from
             // this method.
-            _ = Execute(
+            Execute(
                 connection,
                 transaction,
                 "DELETE FROM mail_analyses WHERE mail_id = $mail_id AND rule_set_version = $version;",
@@ -177,9 +177,9 @@ last_saved_at_utc = $now
         // replaced analysis for a version that already had one reports AnalysisReplaced, even when
         // the version is unchanged. Everything else reports AnalysisAdded, which includes a new
         // rule-set version added to an existing mail.
-        var kind = identityConflict
+        var kind = createdNewMail
             ? AnalyzedMailSaveKind.NewMail
-            : !analysisWrote
+            : !analysisWritten
                 ? AnalyzedMailSaveKind.SourceUpdated
                 : hadAnalysis ? AnalyzedMailSaveKind.AnalysisReplaced : AnalyzedMailSaveKind.AnalysisAdded;
         return new AnalyzedMailSaveResult(mailId, kind)
@@ -656,7 +656,7 @@ ON CONFLICT(mail_id) DO UPDATE SET key_version = $version, identity_key = $key, 
             ("$key", SqliteValues.Db(facts.IdentityKey)),
             ("$hash", SqliteValues.Db(facts.ReceivedHeadersHash)),
             ("$now", SqliteValues.DbUtc(now)),
-            ("$cver", SqliteValues.Db(columns.Version is { } v ? (long?)v : null)),
+            ("$cver", SqliteValues.Db(columns.Version)),
             ("$plain", SqliteValues.Db(columns.BodyPlainHash)),
             ("$html", SqliteValues.Db(columns.BodyHtmlHash)),
             ("$att", SqliteValues.Db(columns.AttachmentsHash)));
@@ -770,7 +770,7 @@ VALUES (
         SqliteValues.Add(command, "$return_path_domain", SqliteValues.Db(m.ReturnPathDomain));
         SqliteValues.Add(command, "$subject", SqliteValues.Db(m.Subject));
         SqliteValues.Add(command, "$subject_normalized", SqliteValues.Db(m.SubjectNormalized));
-        SqliteValues.Add(command, "$text_body_length", SqliteValues.Db(m.TextBodyLength is { } textBodyLength ? (long?)textBodyLength : null));
+        SqliteValues.Add(command, "$text_body_length", SqliteValues.Db(m.TextBodyLength));
         SqliteValues.Add(command, "$html_body_exists", SqliteValues.Db(m.HtmlBodyExists));
         SqliteValues.Add(command, "$authentication_results", SqliteValues.Db(m.AuthenticationResults));
         SqliteValues.Add(command, "$spf_result", SqliteValues.Db(m.SpfResult));
@@ -920,7 +920,7 @@ RETURNING analysis_id;
             SqliteValues.Add(command, "$classification", SqliteValues.DbEnum(a.PrimaryClassification));
             SqliteValues.Add(command, "$target", SqliteValues.Db(a.Target));
             SqliteValues.Add(command, "$action", SqliteValues.Db(a.RecommendedAction));
-            SqliteValues.Add(command, "$risk_total", SqliteValues.Db(a.RiskScoreTotal is { } riskScoreTotal ? (long?)riskScoreTotal : null));
+            SqliteValues.Add(command, "$risk_total", SqliteValues.Db(a.RiskScoreTotal));
             // RETURNING hands back the new analysis_id in the same statement, and the score and
             // finding rows need it.
             analysisId = Convert.ToInt64(command.ExecuteScalar());
@@ -1086,13 +1086,13 @@ VALUES ($analysis_id, $ordinal, $rule_id, $severity, $finding_category, $rule_ca
             var riskScoreTotal = SqliteValues.GetNullableInt64(r, "risk_score_total") is { } v ? checked((int)v) : (int?)null;
             // Scores and findings start empty and are filled in by the Select. A duplicate
             // category row for one analysis makes ToDictionary throw.
-            return (analysisId, new AnalyzedMailAnalysis(version, analyzedAt, analysisStatus, attentionLevel, primaryClassification, target, recommendedAction, riskScoreTotal, new Dictionary<RiskCategory, int>(), Array.Empty<StoredFinding>()));
-        }).Select(h => h.Item2 with
+            return (analysisId, Analysis: new AnalyzedMailAnalysis(version, analyzedAt, analysisStatus, attentionLevel, primaryClassification, target, recommendedAction, riskScoreTotal, new Dictionary<RiskCategory, int>(), Array.Empty<StoredFinding>()));
+        }).Select(h => h.Analysis with
         {
             RiskScoreCategories = Query(connection, "SELECT * FROM analysis_risk_scores WHERE analysis_id = $id;", h.analysisId, r => (
-                    SqliteValues.GetEnum<RiskCategory>(r, "risk_category"),
-                    checked((int)SqliteValues.GetRequiredInt64(r, "points"))))
-                .ToDictionary(x => x.Item1, x => x.Item2),
+                    Category: SqliteValues.GetEnum<RiskCategory>(r, "risk_category"),
+                    Points: checked((int)SqliteValues.GetRequiredInt64(r, "points"))))
+                .ToDictionary(x => x.Category, x => x.Points),
             Findings = Query(connection, "SELECT * FROM analysis_findings WHERE analysis_id = $id ORDER BY ordinal;", h.analysisId, r => new StoredFinding(
                 SqliteValues.GetRequiredString(r, "rule_id"),
                 SqliteValues.GetEnum<FindingSeverity>(r, "severity"),

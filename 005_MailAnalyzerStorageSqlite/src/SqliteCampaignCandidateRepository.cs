@@ -1,6 +1,5 @@
 using MailAnalyzer.Core.Abstractions;
 using MailAnalyzer.Core.Campaigns;
-using Microsoft.Data.Sqlite;
 
 namespace MailAnalyzer.Storage.Sqlite;
 

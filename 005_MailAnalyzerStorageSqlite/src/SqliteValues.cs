@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace MailAnalyzer.Storage.Sqlite;
 
 /// <summary>
-/// Deterministic database conversion helpers shared by persistence slices.
+/// Deterministic database conversion helpers shared by the repositories.
 /// </summary>
 internal static class SqliteValues
 {
